@@ -370,13 +370,13 @@ namespace OneMapToRuleThemAll
         /// <summary>
         /// Find a nearby pin and mark/unmark it, propagating the change to the server.
         /// </summary>
-        public static void SetNearbyPinChecked(Vector3 position, string keyword, bool state)
+        public static void SetNearbyPinChecked(Vector3 position, string keyword, bool checkedState)
         {
             var pin = FindNearbyPin(position, keyword);
             // Already in the requested state: no minimap or server update is made.
-            if (pin == null || pin.Checked == state) return;
+            if (pin == null || pin.Checked == checkedState) return;
 
-            pin.Checked = state;
+            pin.Checked = checkedState;
 
             if (MinimapProxy.Instance != null)
             {
@@ -389,14 +389,14 @@ namespace OneMapToRuleThemAll
                     {
                         if (MapStateRepository.ArePinsEqual(pin, mapPin))
                         {
-                            mapPin.m_checked = state;
+                            mapPin.m_checked = checkedState;
                             break;
                         }
                     }
                 }
             }
 
-            MapPinSynchronizer.CheckPinOnServer(pin, state);
+            MapPinSynchronizer.CheckPinOnServer(pin, checkedState);
         }
 
         /// <summary>

@@ -371,7 +371,7 @@ namespace OneMapToRuleThemAll
             // The lookup uses the raw type, not the section name. For example "AutoPin.Ore.Text"
             // is read by HideAutoPinText("Ore").
             _hideLabel[system + "." + type + "." + kind] = entry;
-            entry.SettingChanged += (_, __) => { if (!_suppressRefresh) ConfigApplyScheduler.Request(autoPin ? ConfigApplyScheduler.Work.ResetAutoPins : ConfigApplyScheduler.Work.RadarReset); };
+            entry.SettingChanged += (_, __) => { if (!_suppressRefresh) ConfigApplyScheduler.Request(autoPin ? ConfigApplyScheduler.Work.AppendPins : ConfigApplyScheduler.Work.RadarReset); };
         }
 
         /// <summary>

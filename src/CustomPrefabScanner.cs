@@ -541,7 +541,7 @@ namespace OneMapToRuleThemAll
         {
             // A locked-in server config replaces every source at once, so
             // re-reading local files here would silently discard it.
-            if (WorldObjectConfig.UsingServerConfig) return;
+            if (ServerGlobalConfig.UsingServerConfig) return;
 
             ObjectCatalog.ClearCache();
             WorldObjectConfig.ApplyCatalogKeywords();

@@ -53,10 +53,10 @@ namespace OneMapToRuleThemAll
         /// A non-forced kickoff runs at most once per session. A forced one, from the SetMapData
         /// postfix, always starts another stream, which is why more than 64 chunks can arrive.
         /// </summary>
-        public static void EnsureInitialFogSync(MonoBehaviour host, bool force, string trigger = "unspecified")
+        public static void EnsureInitialFogSync(MonoBehaviour host, bool forceProbe, string trigger = "unspecified")
         {
             if (!ModSettings.ModActive) return;
-            if (!force && _initialFogRequested)
+            if (!forceProbe && _initialFogRequested)
             {
                 ModSettings.Log?.LogInfo("[Fog] kickoff '" + trigger + "' deduped (a stream was already requested).");
                 return;
@@ -88,11 +88,11 @@ namespace OneMapToRuleThemAll
 
             _streamsStarted++;
             ModSettings.Log?.LogInfo(string.Format("[Fog] kickoff '{0}' starting stream #{1} (force={2}, deferToSetMapData={3}, setMapDataSeen={4}).",
-                trigger, _streamsStarted, force, !force, _setMapDataSeen));
+                trigger, _streamsStarted, forceProbe, !forceProbe, _setMapDataSeen));
             // Set before the coroutine starts so a second non-forced kickoff in the same frame is
             // deduped.
             _initialFogRequested = true;
-            owner.StartCoroutine(InitialFogSyncRoutine(!force));
+            owner.StartCoroutine(InitialFogSyncRoutine(!forceProbe));
         }
 
         /// <summary>

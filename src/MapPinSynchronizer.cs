@@ -120,7 +120,7 @@ namespace OneMapToRuleThemAll
                 }
 
                 if (pin == null) return;
-                Minimap.PinData mapPin = GetMapPin(pin);
+                Minimap.PinData mapPin = FindMapPin(pin);
                 if (mapPin == null) return;
 
                 if (__result == null || Utils.DistanceXZ(pos, __result.m_pos) > closest)
@@ -182,8 +182,7 @@ namespace OneMapToRuleThemAll
                 if (__instance.IsServer())
                 {
                     SendPinsToClient(rpc);
-                    rpc.Invoke("OM_ServerDiscoveryConfig", AutoPinConfig.PackDiscoveryConfig());
-                    rpc.Invoke("OM_ServerRadarConfig", RadarConfig.PackRadarConfig());
+                    ServerGlobalConfig.SendAllTo(rpc);
                 }
             }
         }
@@ -482,7 +481,7 @@ namespace OneMapToRuleThemAll
             var mmPins = Traverse.Create(MinimapProxy.Instance).Field("m_pins").GetValue() as List<Minimap.PinData>;
             if (mmPins == null) return;
 
-            Minimap.PinData mmPin = GetMapPin(pin);
+            Minimap.PinData mmPin = FindMapPin(pin);
             if (mmPin != null)
             {
                 DestroyPinEntry(mmPins, mmPin);
@@ -530,13 +529,82 @@ namespace OneMapToRuleThemAll
                 {
                     clientPin.Checked = state;
 
-                    Minimap.PinData mapPin = GetMapPin(clientPin);
+                    Minimap.PinData mapPin = FindMapPin(clientPin);
                     if (mapPin != null) mapPin.m_checked = state;
                 }
             }
         }
 
-        public static void SendPinToServer(Minimap.PinData pin, bool isDiscovery = false)
+        /// <summary>
+        /// Server: a client relabelled a discovery pin (its count changed). The stored pin is found
+        /// by place and keyword, relabelled, and the change goes to every other ready peer; the
+        /// host's own minimap follows unless the change came from it.
+        /// </summary>
+        public static void OnClientRelabelPin(ZRpc client, ZPackage data)
+        {
+            if (!ModSettings.ModActive) return;
+            if (!MapSyncConfig.ActiveEnabled) return;
+            data.SetPos(0);
+            SharedPin pin = MapStateRepository.UnpackPin(data);
+            SharedPin stored = FindRelabelTarget(MapStateRepository.GetPins(), pin);
+            if (stored == null) return;
+
+            MapStateRepository.SetPinLabel(stored, pin.Name, pin.Count);
+            BroadcastRelabel(stored, client);
+            if (client != null) OnServerRelabelPin(null, MapStateRepository.PackPin(stored));
+        }
+
+        /// <summary>
+        /// Client handler of "OM_ServerRelabelPin": the pin's label and count changed on the
+        /// server. The name is the part that changed, so the pin is found by place and keyword;
+        /// its minimap copy is rebuilt under the new label.
+        /// </summary>
+        public static void OnServerRelabelPin(ZRpc rpc, ZPackage data)
+        {
+            if (!ModSettings.ModActive) return;
+            data.SetPos(0);
+            SharedPin pin = MapStateRepository.UnpackPin(data);
+            SharedPin clientPin = FindRelabelTarget(MapStateRepository.ClientPins, pin);
+            if (clientPin == null) return;
+
+            // The minimap copy is looked up under the old label.
+            Minimap.PinData mold = MinimapProxy.Instance != null ? FindMapPin(clientPin) : null;
+            clientPin.Name = pin.Name;
+            clientPin.Count = pin.Count;
+            string keyword = string.IsNullOrEmpty(clientPin.Keyword) ? AutoPinConfig.GetKeywordForLabel(clientPin.Name) : clientPin.Keyword;
+            RefreshMinimapPinVisual(clientPin, keyword, mold);
+            NoteRelabel(clientPin);
+        }
+
+        // The pin a relabel is meant for: same owner, type and keyword, the closest within 1 unit
+        // (ignoring height).
+        private static SharedPin FindRelabelTarget(List<SharedPin> pins, SharedPin needle)
+        {
+            SharedPin found = null;
+            float closest = 1f;
+            foreach (SharedPin pin in pins)
+            {
+                if (pin.OwnerId != needle.OwnerId || pin.Type != needle.Type) continue;
+                if (!string.Equals(pin.Keyword, needle.Keyword, StringComparison.OrdinalIgnoreCase)) continue;
+                float distance = Utils.DistanceXZ(pin.Pos, needle.Pos);
+                if (distance < closest) { found = pin; closest = distance; }
+            }
+            return found;
+        }
+
+        // Server: sends a stored pin's new label to every ready peer except the sender.
+        private static void BroadcastRelabel(SharedPin stored, ZRpc sender)
+        {
+            List<ZNetPeer> peers = Traverse.Create(ZNet.instance).Field("m_peers").GetValue() as List<ZNetPeer>;
+            foreach (ZNetPeer peer in peers)
+            {
+                if (!peer.IsReady()) continue;
+                if (peer.m_rpc == sender) continue;
+                peer.m_rpc.Invoke("OM_ServerRelabelPin", MapStateRepository.PackPin(stored));
+            }
+        }
+
+        public static void SendPinToServer(Minimap.PinData pin, bool isDiscovery = false, string keyword = "", int count = 0)
         {
             if (!ModSettings.ModActive) return;
             SharedPin sharedPin = new SharedPin()
@@ -545,7 +613,9 @@ namespace OneMapToRuleThemAll
                 Pos = pin.m_pos,
                 Type = pin.m_type,
                 Checked = pin.m_checked,
-                OwnerId = isDiscovery ? "auto" : ZNet.GetUID().ToString()
+                OwnerId = isDiscovery ? "auto" : ZNet.GetUID().ToString(),
+                Keyword = keyword ?? "",
+                Count = count
             };
 
             MapStateRepository.ClientPins.Add(sharedPin);
@@ -600,6 +670,27 @@ namespace OneMapToRuleThemAll
             {
                 ZRpc serverRPC = ZNetProxy.GetServerRPC(ZNetProxy.ZNetInstance);
                 serverRPC?.Invoke("OM_ClientCheckPin", data);
+            }
+        }
+
+        /// <summary>
+        /// Sends a discovery pin's new label and count to the server (handled by
+        /// <see cref="OnClientRelabelPin"/>); the local copy is already relabelled.
+        /// </summary>
+        public static void SendRelabelToServer(SharedPin pin)
+        {
+            if (!ModSettings.ModActive) return;
+            if (!MapSyncConfig.ActiveEnabled) return;
+            var data = MapStateRepository.PackPin(pin);
+
+            if (ZNetProxy.IsServer(ZNetProxy.ZNetInstance))
+            {
+                OnClientRelabelPin(null, data);
+            }
+            else
+            {
+                ZRpc serverRPC = ZNetProxy.GetServerRPC(ZNetProxy.ZNetInstance);
+                serverRPC?.Invoke("OM_ClientRelabelPin", data);
             }
         }
 
@@ -729,7 +820,67 @@ namespace OneMapToRuleThemAll
             RebuildIconLookup();
         }
 
-        private static Minimap.PinData GetMapPin(SharedPin needle)
+        /// <summary>
+        /// Adds a discovery pin to the minimap with its object icon; the label shows only with
+        /// DiscoveryPinText on. Returns null without a minimap.
+        /// </summary>
+        public static Minimap.PinData AddDiscoveryMinimapPin(Vector3 pos, Minimap.PinType type, string name, string keyword, int count, bool isChecked, bool occludeEnemies)
+        {
+            if (MinimapProxy.Instance == null) return null;
+            string displayName = AutoPinConfig.DiscoveryPinText.Value ? name : "";
+            var mapPin = MinimapProxy.AddPin(MinimapProxy.Instance, pos, type, displayName, false, isChecked, 0, new Splatform.PlatformUserID(""));
+            if (keyword != null) AutoPinConfig.ApplyDiscoveryIcon(mapPin, keyword);
+            return mapPin;
+        }
+
+        /// <summary>
+        /// Rebuilds a relabelled discovery pin's minimap copy: the old copy (the mold, found under
+        /// the old label) is removed and the pin added again with its type and checked state.
+        /// Without a mold the pin is not on the minimap and nothing is done.
+        /// </summary>
+        public static void RefreshMinimapPinVisual(SharedPin pin, string keyword, Minimap.PinData mold)
+        {
+            if (mold == null || MinimapProxy.Instance == null) return;
+            MinimapProxy.RemovePin(MinimapProxy.Instance, mold);
+            AddDiscoveryMinimapPin(pin.Pos, mold.m_type, pin.Name, keyword, pin.Count, mold.m_checked, false);
+        }
+
+        /// <summary>
+        /// A discovery pin got a new label: the label joins the icon lookup, so the periodic icon
+        /// stamp keeps the pin's object icon.
+        /// </summary>
+        public static void NoteRelabel(SharedPin pin)
+        {
+            if (pin.OwnerId != "auto") return;
+            string keyword = AutoPinConfig.GetKeywordForLabel(pin.Name);
+            if (keyword == null) return;
+            if (!RadarIconLoader.TryGetIcon(keyword, out Sprite sprite)) return;
+            var key = (pin.Name, pin.Type);
+            if (!_iconLookup.ContainsKey(key))
+                _iconLookup[key] = sprite;
+        }
+
+        /// <summary>
+        /// Called before a discovery pin is taken off the minimap: the client pin it shows leaves
+        /// the client pin list, and with it the placer's keyword index, so the pin is neither
+        /// re-added to the map nor found by the next find nearby.
+        /// </summary>
+        public static void UnregisterPinKeyword(Minimap.PinData mapPin)
+        {
+            SharedPin pin = GetClientPin(mapPin);
+            if (pin == null || pin.OwnerId != "auto") return;
+            MapStateRepository.ClientPins.Remove(pin);
+            AutoPinPlacer.InvalidatePinIndex();
+        }
+
+        public static int MinimapPinCount()
+        {
+            if (MinimapProxy.Instance == null) return 0;
+            var mmPins = Traverse.Create(MinimapProxy.Instance).Field("m_pins").GetValue() as List<Minimap.PinData>;
+            return mmPins == null ? 0 : mmPins.Count;
+        }
+
+        public static Minimap.PinData FindMapPin(SharedPin needle)
         {
             var mmPins = Traverse.Create(MinimapProxy.Instance).Field("m_pins").GetValue() as List<Minimap.PinData>;
             if (mmPins == null) return null;
@@ -779,6 +930,107 @@ namespace OneMapToRuleThemAll
                 }
             }
             return null;
+        }
+
+        // -------------------------------------------------------------------
+        // Mined-out deposits
+        // -------------------------------------------------------------------
+
+        // Reused by CountDepositsNear; the sweeps run on the main thread.
+        private static readonly Collider[] _depositBuffer = new Collider[512];
+
+        /// <summary>
+        /// Server-store twin of AutoPinPlacer.RemoveOrDecrementLocalPin: a deposit was destroyed,
+        /// so the nearest stored pin of the keyword is recounted without it. With none left the
+        /// pin is removed from the store and every peer; otherwise it is relabelled with the
+        /// world's count.
+        /// </summary>
+        public static void RemoveOrDecrementServerPin(Vector3 pos, string keyword, ZDO zdo)
+        {
+            SharedPin pin = FindStorePinNear(pos, keyword);
+            if (pin == null)
+            {
+                ModSettings.Log?.LogInfo($"[MinedOut] server: no stored pin for '{keyword}' within cluster radius of {pos}.");
+                return;
+            }
+
+            int remaining = CountDepositsNear(pin, null, zdo);
+            if (remaining == 0)
+            {
+                ModSettings.Log?.LogInfo($"[MinedOut] server: '{keyword}' nothing left near {pin.Pos} (stored count was {pin.Count}): removing pin.");
+                // The same path as a removal request: store, every peer, and the host's minimap.
+                OnClientRemovePin(null, MapStateRepository.PackPin(pin));
+                return;
+            }
+            if (remaining == pin.Count)
+            {
+                ModSettings.Log?.LogInfo($"[MinedOut] server: '{keyword}' count already {remaining}; nothing to change.");
+                return;
+            }
+
+            ModSettings.Log?.LogInfo($"[MinedOut] server: '{keyword}' count {pin.Count} -> {remaining} (from the world); pin kept.");
+            MapStateRepository.SetPinLabel(pin, AutoPinConfig.BuildLabel(keyword, remaining), remaining);
+            BroadcastRelabel(pin, null);
+            OnServerRelabelPin(null, MapStateRepository.PackPin(pin));
+        }
+
+        // The closest stored discovery pin of the keyword strictly within its cluster radius
+        // (ignoring height), as AutoPinPlacer.FindNearbyPin does for the client pins.
+        private static SharedPin FindStorePinNear(Vector3 pos, string keyword)
+        {
+            float radius = AutoPinConfig.ClusterRadiusFor(keyword);
+            SharedPin found = null;
+            float closest = radius;
+            foreach (SharedPin pin in MapStateRepository.GetPins())
+            {
+                if (pin.OwnerId != "auto") continue;
+                if (!string.Equals(pin.Keyword, keyword, StringComparison.OrdinalIgnoreCase)) continue;
+                float distance = Utils.DistanceXZ(pin.Pos, pos);
+                if (distance < closest) { found = pin; closest = distance; }
+            }
+            return found;
+        }
+
+        /// <summary>
+        /// True when no object of the pin's keyword is left within its cluster radius (the object
+        /// of <paramref name="excluded"/> left out).
+        /// </summary>
+        public static bool NoDepositRemainsNear(SharedPin pin, List<string> considered, ZDO excluded)
+        {
+            return CountDepositsNear(pin, considered, excluded) == 0;
+        }
+
+        /// <summary>
+        /// Counts the loaded objects of the pin's keyword within its cluster radius, leaving out
+        /// the object whose ZDO is <paramref name="excluded"/> (a deposit being destroyed). With
+        /// <paramref name="considered"/> given, one line is added for every object examined that
+        /// resolves to a group.
+        /// </summary>
+        public static int CountDepositsNear(SharedPin pin, List<string> considered, ZDO excluded)
+        {
+            float radius = AutoPinConfig.ClusterRadiusFor(pin.Keyword);
+            int hits = Physics.OverlapSphereNonAlloc(pin.Pos, radius, _depositBuffer);
+            HashSet<GameObject> roots = new HashSet<GameObject>();
+            int count = 0;
+            for (int i = 0; i < hits; i++)
+            {
+                // One object can have several colliders; each root counts once.
+                GameObject root = _depositBuffer[i].transform.root.gameObject;
+                if (!roots.Add(root)) continue;
+                string groupId = ResolvedIdentity.GroupIdForRawName(root.name, root);
+                if (string.IsNullOrEmpty(groupId)) continue;
+
+                bool match = string.Equals(groupId, pin.Keyword, StringComparison.OrdinalIgnoreCase);
+                ZNetView netView = root.GetComponent<ZNetView>();
+                bool destroyed = match && excluded != null && netView != null && netView.GetZDO() == excluded;
+                if (match && !destroyed) count++;
+                if (considered != null)
+                {
+                    string verdict = destroyed ? "destroyed, not counted" : (match ? "counted" : "other kind");
+                    considered.Add($"{PrefabIndex.CleanName(root)} -> {groupId} at {Utils.DistanceXZ(root.transform.position, pin.Pos):0.#}m: {verdict}");
+                }
+            }
+            return count;
         }
     }
 }

@@ -1,4 +1,5 @@
 using System;
+using BepInEx.Configuration;
 
 namespace OneMapToRuleThemAll
 {
@@ -9,6 +10,12 @@ namespace OneMapToRuleThemAll
     public class PickableCategory
     {
         public string CategoryName;
+        public ConfigEntry<float> DiscoveryRadiusEntry;
+        public ConfigEntry<float> RadarRadiusEntry;
+        public ConfigEntry<string> TrackedDiscoveryEntry;
+        public ConfigEntry<string> TrackedRadarEntry;
+        public float ActiveDiscoveryRadius;
+        public float ActiveRadarRadius;
         /// <summary>
         /// An empty array means discovery finds nothing for this category, with no null check
         /// needed.
