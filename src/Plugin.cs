@@ -42,6 +42,9 @@ namespace OneMapToRuleThemAll
             ObjectCatalog.EnsureCatalogFile();
             ObjectCatalog.BackfillMissingRows();
             ObjectCatalog.BackfillCommentedRows();
+            WorldObjectConfig.ApplyCatalogKeywords();
+            AutoPinConfig.LoadAbbreviationsFromCatalog();
+            RadarIconLoader.RegisterCatalogIcons();
             CatalogConfig.Bind(Config);
 
             ServerGlobalConfig.WireEvents(Config);

@@ -9,6 +9,7 @@ namespace OneMapToRuleThemAll.Tests
 {
     // Discovery pin labels and abbreviations, the detection distance levels, and which catalog
     // keywords are tracked, for what, and shown. Each test runs on its own small catalog.
+    [Collection("game")]
     public class AutoPinConfigTests : IDisposable
     {
         public AutoPinConfigTests()
@@ -31,12 +32,10 @@ namespace OneMapToRuleThemAll.Tests
         {
             ObjectCatalog.ClearCache();
             ConfigApplyScheduler.Cancel();
-            // A started plug-in gets the keywords and abbreviations of its own catalog back.
-            if (BepInEx.Paths.ConfigPath != null)
-            {
-                WorldObjectConfig.ApplyCatalogKeywords();
-                AutoPinConfig.LoadAbbreviationsFromCatalog();
-            }
+            // The started plug-in gets the keywords, abbreviations and toggles of its own catalog back.
+            WorldObjectConfig.ApplyCatalogKeywords();
+            AutoPinConfig.LoadAbbreviationsFromCatalog();
+            CatalogConfig.Bind(BepInEx.Bootstrap.Chainloader.PluginInfos[Plugin.PluginGuid].Instance.Config);
         }
 
         private static CatalogEntry Row(string type, string keyword, string display, string abbr)
