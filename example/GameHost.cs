@@ -18,15 +18,16 @@ public class GameHost
     public string World = "Dedicated";
     public string PlayerName = "Player";
     public int Port;
-    public bool Server, Dedicated;
+    public bool Server, Dedicated, Vanilla;
     public string Connect;
 
-    /// <summary>Reads --root, --server, --dedicated, --connect, --world and --player.</summary>
+    /// <summary>Reads --root, --server, --dedicated, --connect, --world, --player and --vanilla (the game without the mod).</summary>
     public static GameHost FromArgs(string[] args)
     {
         var host = new GameHost();
-        for (int i = 0; i + 1 < args.Length; i += 2)
+        for (int i = 0; i < args.Length; i += 2)
         {
+            if (args[i] == "--vanilla") { host.Vanilla = true; i--; continue; }
             string value = args[i + 1];
             switch (args[i])
             {
@@ -65,6 +66,8 @@ public class GameHost
         if (!Dedicated) Add<Minimap>("Minimap");
         Add<Console>("Console");
         HostLoop.Frame(FrameSeconds);
+        // As in the game, a client's player spawns once it has joined the world, so its saved map for that world loads.
+        while (!Server && ZNet.GetConnectionStatus() == ZNet.ConnectionStatus.Connecting) { Frame(); System.Threading.Thread.Sleep(5); }
         if (!Dedicated) HostActions.SpawnLocalPlayer(Vector3.zero);
     }
 
@@ -104,6 +107,9 @@ public class GameHost
             case "hit":
                 Say(HostActions.Hit(F(1), F(2)) is string hit ? "Hit " + hit : "Nothing to hit there");
                 break;
+            case "set":
+                SetConfig(w[1], string.Join(" ", w.Skip(2).Take(w.Length - 3)), w[w.Length - 1]);
+                break;
             case "pins":
                 List<Minimap.PinData> pins = Minimap.instance != null ? HostActions.Pins() : new List<Minimap.PinData>();
                 Say($"{pins.Count} pin(s) on the map");
@@ -116,6 +122,31 @@ public class GameHost
                 break;
         }
         return true;
+    }
+
+    /// <summary>
+    /// Stands in for another plug-in's configuration manager: sets a plug-in's bound entry as a user's
+    /// edit would, unless the entry's ConfigurationManagerAttributes show it read-only.
+    /// </summary>
+    private static void SetConfig(string section, string key, string value)
+    {
+        var def = new BepInEx.Configuration.ConfigDefinition(section, key);
+        foreach (PluginInfo info in Chainloader.PluginInfos.Values)
+        {
+            if (!info.Instance.Config.Keys.Contains(def))
+                continue;
+            BepInEx.Configuration.ConfigEntryBase entry = info.Instance.Config[def];
+            foreach (object tag in entry.Description.Tags)
+                if (tag?.GetType().GetField("ReadOnly")?.GetValue(tag) is bool readOnly && readOnly)
+                {
+                    Say($"[{section}] {key} is read-only");
+                    return;
+                }
+            entry.SetSerializedValue(value);
+            Say($"[{section}] {key} = {entry.GetSerializedValue()}");
+            return;
+        }
+        Say($"No setting [{section}] {key}");
     }
 
     private static void Say(string text) => System.Console.WriteLine(text);

@@ -9,7 +9,10 @@ public static class Program
     public static int Main(string[] args)
     {
         GameHost host = GameHost.FromArgs(args);
-        host.Start(typeof(OneMapToRuleThemAll.Plugin).Assembly);
+        if (host.Vanilla)
+            host.Start();
+        else
+            host.Start(typeof(OneMapToRuleThemAll.Plugin).Assembly);
 
         var lines = new BlockingCollection<string>();
         new Thread(() =>

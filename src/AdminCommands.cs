@@ -178,8 +178,8 @@ namespace OneMapToRuleThemAll
             foreach (var kv in oldMap)
             {
                 // Only keys present in both maps are compared. Added or removed keys trigger
-                // nothing, and a change of case only ("cu" to "Cu") counts as unchanged.
-                if (newMap.TryGetValue(kv.Key, out string newAbbr) && !string.Equals(newAbbr, kv.Value, StringComparison.OrdinalIgnoreCase))
+                // nothing; labels keep their case on the map, so "cu" to "Cu" is a change.
+                if (newMap.TryGetValue(kv.Key, out string newAbbr) && !string.Equals(newAbbr, kv.Value, StringComparison.Ordinal))
                     RelabelPinsForKeyword(kv.Key);
             }
         }

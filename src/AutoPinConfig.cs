@@ -119,6 +119,21 @@ namespace OneMapToRuleThemAll
         public static string BuildLabel(string keyword, int count)
             => GetAbbreviation(keyword) + (count > 1 ? " " + count : "");
 
+        /// <summary>
+        /// The text a discovery pin shows on the map: none with DiscoveryPinText off. For a vanilla
+        /// keyword its type's _HideLabel toggles hide the abbreviation (leaving a count above one)
+        /// or the count (leaving the abbreviation).
+        /// </summary>
+        public static string DisplayLabel(string label, string keyword, int count)
+        {
+            if (!DiscoveryPinText.Value) return "";
+            if (!ObjectCatalog.IsVanillaKeyword(keyword)) return label;
+            string type = ObjectCatalog.TypeForKeyword(keyword);
+            bool hideCount = CatalogConfig.HideAutoPinCount(type);
+            if (CatalogConfig.HideAutoPinText(type)) return hideCount || count <= 1 ? "" : count.ToString();
+            return hideCount ? GetAbbreviation(keyword) : label;
+        }
+
         /// <summary>The keyword a label was built for (with or without its count), or null.</summary>
         public static string GetKeywordForLabel(string label)
         {

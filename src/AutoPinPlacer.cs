@@ -360,9 +360,7 @@ namespace OneMapToRuleThemAll
                 InvalidatePinIndex();
                 if (shouldDisplay)
                 {
-                    // This local path shows the pin checked, while the server path above adds it
-                    // unchecked.
-                    MapPinSynchronizer.AddDiscoveryMinimapPin(position, Minimap.PinType.Icon3, pinName, keyword, count, isChecked: true, occludeEnemies: false);
+                    MapPinSynchronizer.AddDiscoveryMinimapPin(position, Minimap.PinType.Icon3, pinName, keyword, count, isChecked: false, occludeEnemies: false);
                 }
             }
         }

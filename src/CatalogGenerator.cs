@@ -39,8 +39,9 @@ namespace OneMapToRuleThemAll
         private static readonly HashSet<string> WildStructures = new HashSet<string>(StringComparer.OrdinalIgnoreCase)
             { "Beehive" };
 
-        // The model's rows (Type, Keyword, Icon), read once: the stock keyword set.
-        private static List<CatalogEntry> _model;
+        // The model's rows (Type, Keyword, Icon) with their squashed keyword, read once: the
+        // stock keyword set.
+        private static List<(CatalogEntry Row, string Key)> _model;
 
         public static bool IsBulkYield(string itemId)
             => !string.IsNullOrEmpty(itemId) && BulkItems.Contains(itemId);
@@ -75,6 +76,7 @@ namespace OneMapToRuleThemAll
 
         // A zone location is known only by its prefab name: a model location keyword it
         // carries, else the name itself (variant digits kept, as they name distinct places).
+        // A location drops nothing, so it has no icon.
         public static Classified ClassifyLocation(string prefabName)
         {
             string name = PrefabIndex.CleanName(prefabName);
@@ -85,7 +87,7 @@ namespace OneMapToRuleThemAll
             return new Classified
             {
                 Tracked = true, GroupId = group, Type = "Location",
-                Display = row?.Display ?? group, Icon = row?.Icon ?? "", Named = row != null,
+                Display = row?.Display ?? group, Icon = "", Named = row != null,
             };
         }
 
@@ -156,13 +158,11 @@ namespace OneMapToRuleThemAll
             string key = Squash(name);
             CatalogEntry best = null;
             int bestScore = 0, bestLength = 0;
-            foreach (CatalogEntry row in Model())
+            foreach (var (row, keyword) in Model())
             {
                 bool sameType = string.Equals(row.Type, category, StringComparison.OrdinalIgnoreCase);
                 if (!sameType && !(category == "Ore" && string.Equals(row.Type, "Location", StringComparison.OrdinalIgnoreCase)))
                     continue;
-                string keyword = Squash(row.Keyword);
-                if (keyword.Length == 0) continue;
                 bool yields = !string.IsNullOrEmpty(icon) && string.Equals(icon, row.Icon, StringComparison.OrdinalIgnoreCase)
                               && (row.Type == "Pickable" || row.Type == "Ore");
                 int score = (yields ? 2 : 0) + (key.Contains(keyword) ? 1 : 0);
@@ -190,20 +190,22 @@ namespace OneMapToRuleThemAll
             return trimmed.Length > 0 ? trimmed : id;
         }
 
-        private static List<CatalogEntry> Model()
+        private static List<(CatalogEntry Row, string Key)> Model()
         {
             if (_model != null) return _model;
             try
             {
                 _model = ObjectCatalog.GenerateFromCurrentModel()
-                    .Where(e => !string.IsNullOrEmpty(e.Keyword) && !string.IsNullOrEmpty(e.Type))
+                    .Where(e => !string.IsNullOrEmpty(e.Type))
+                    .Select(e => (e, Squash(e.Keyword)))
+                    .Where(m => m.Item2.Length > 0)
                     .ToList();
             }
             catch (Exception e)
             {
                 // Not cached, so the next call tries again.
                 ModSettings.Log?.LogWarning($"[CatalogGenerator] model keywords unavailable: {e.Message}");
-                return new List<CatalogEntry>();
+                return new List<(CatalogEntry Row, string Key)>();
             }
             return _model;
         }

@@ -19,6 +19,7 @@ namespace OneMapToRuleThemAll
                 // is not guaranteed to be populated even at ZoneSystem.Start.
                 try
                 {
+                    _writtenThisPass.Clear();
                     // The flag is set before the scan, so a scan that throws or finds no ZNetScene
                     // is not retried by this hook; RescanNow runs both scans regardless of the
                     // flags.
@@ -82,6 +83,13 @@ namespace OneMapToRuleThemAll
         private static bool _scanned = false;
         private static bool _locationsScanned = false;
 
+        /// <summary>
+        /// The rows each catalog file was written with in the current scan pass (prefab scan,
+        /// then location scan); cleared when a pass starts.
+        /// </summary>
+        private static readonly Dictionary<string, List<CatalogEntry>> _writtenThisPass =
+            new Dictionary<string, List<CatalogEntry>>(StringComparer.OrdinalIgnoreCase);
+
         private static readonly string[] SkipSuffixes = { "_frac", "_old", "_broken", "_LOD", "_sfx", "_fx", "_visual" };
         /// <summary>
         /// The bare "_" prefix skips every name that starts with an underscore.
@@ -99,6 +107,7 @@ namespace OneMapToRuleThemAll
         /// </summary>
         public static void RescanNow()
         {
+            _writtenThisPass.Clear();
             ZNetScene scene = ZNetScene.instance;
             if (scene != null)
             {
@@ -189,8 +198,10 @@ namespace OneMapToRuleThemAll
 
                 // An existing catalog file is never overwritten, so edits made to it survive
                 // rescans, and content a mod adds later stays out of that catalog until the file
-                // is removed.
-                if (!File.Exists(catalogPath))
+                // is removed. A file written earlier in this pass is written again with the rows
+                // of this scan added, so a mod's locations join the file of its prefabs.
+                _writtenThisPass.TryGetValue(catalogPath, out var earlier);
+                if (earlier != null || !File.Exists(catalogPath))
                 {
                     // One model often backs several prefabs (a boulder with size
                     // variants); emit the group once.
@@ -208,6 +219,9 @@ namespace OneMapToRuleThemAll
                             Display = string.IsNullOrEmpty(t.Display) ? t.Keyword : t.Display,
                             Abbr = CatalogGenerator.PascalAbbr(t.Display),
                             Icon = t.Icon ?? "",
+                            // A mod location's keyword is not the group the classifier gives its
+                            // prefabs, so its row names them (the Prefabs override).
+                            Prefabs = t.Type == "Location" ? t.Prefab : "",
                             Source = source,
                             DefaultOff = IsDecorative(t.Type, t.Icon, t.Named),
                         })
@@ -216,7 +230,9 @@ namespace OneMapToRuleThemAll
                     int decorativeCount = entries.Count(e => e.DefaultOff);
                     try
                     {
-                        File.WriteAllText(catalogPath, ObjectCatalog.Serialize(entries), Encoding.UTF8);
+                        var all = earlier == null ? entries : earlier.Concat(entries).ToList();
+                        File.WriteAllText(catalogPath, ObjectCatalog.Serialize(all), Encoding.UTF8);
+                        _writtenThisPass[catalogPath] = all;
                         wroteFile = true;
                         ModSettings.Log?.LogInfo($"[CustomPrefabScanner] wrote catalog {fileName} ({entries.Count} {kind}: " +
                             $"{entries.Count - decorativeCount} tracked, {decorativeCount} default-off).");
@@ -312,9 +328,9 @@ namespace OneMapToRuleThemAll
                     detected[modTag] = list;
                 }
                 // Locations are deduplicated by keyword within a mod, so "Ab_Tower1" and
-                // "Ab_Tower2" both give "Tower" and only the first prefab is kept.
-                if (list.Any(e => string.Equals(e.Keyword, keyword, StringComparison.OrdinalIgnoreCase)))
-                    continue;
+                // "Ab_Tower2" both give "Tower", one row that names both prefabs.
+                int known = list.FindIndex(e => string.Equals(e.Keyword, keyword, StringComparison.OrdinalIgnoreCase));
+                if (known >= 0) { list[known] = list[known] with { Prefab = list[known].Prefab + ";" + prefab }; continue; }
 
                 // Named is always true here, and type Location is neither Tree nor Ore, so
                 // locations are never written default-off.

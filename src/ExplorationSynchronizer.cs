@@ -176,6 +176,8 @@ namespace OneMapToRuleThemAll
 
             ZRpc serverRpc = ZNetProxy.GetServerRPC(ZNetProxy.ZNetInstance);
             if (serverRpc == null) yield break;
+            // A server without the mod has no fog handlers, so nothing is sent to it.
+            if (VersionGate.ConnectedToVanillaServer) yield break;
             // The server answers with chunk 0, which starts the chunk-by-chunk exchange.
             serverRpc.Invoke("OM_ClientRequestInitialMap", new object[] { new ZPackage() });
         }
@@ -644,7 +646,7 @@ namespace OneMapToRuleThemAll
                 // Cells queued during ExploreAll are dropped, because the whole map is resent
                 // below.
                 _pendingCells.Clear();
-                if (ModSettings.ModActive && ZNetProxy.ZNetInstance != null)
+                if (ModSettings.ModActive && MapSyncConfig.ActiveEnabled && ZNetProxy.ZNetInstance != null)
                 {
                     if (ZNetProxy.IsServer(ZNetProxy.ZNetInstance))
                     {

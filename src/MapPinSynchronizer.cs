@@ -73,8 +73,8 @@ namespace OneMapToRuleThemAll
                 {
                     if (MinimapProxy.Instance != null)
                     {
-                        string displayName = AutoPinConfig.DiscoveryPinText.Value ? pinToRemove.Name : "";
                         string keyword = AutoPinConfig.GetKeywordForLabel(pinToRemove.Name);
+                        string displayName = AutoPinConfig.DisplayLabel(pinToRemove.Name, keyword, pinToRemove.Count);
                         var restored = MinimapProxy.AddPin(MinimapProxy.Instance, pinToRemove.Pos, pinToRemove.Type, displayName, false, pinToRemove.Checked, 0, new Splatform.PlatformUserID(""));
                         if (keyword != null) AutoPinConfig.ApplyDiscoveryIcon(restored, keyword);
                     }
@@ -172,14 +172,15 @@ namespace OneMapToRuleThemAll
             }
         }
 
-        // Server: sends pins and config to a peer that has just identified itself.
+        // Server: sends pins and config to a peer that has just identified itself. Postfixes run
+        // for peers the version gate refused too, and those get nothing.
         [HarmonyPatch(typeof(ZNet), "RPC_PeerInfo")]
         private static class ZNetPatchRPCPeerInfo
         {
             static void Postfix(ZRpc rpc, ZNet __instance)
             {
                 if (!ModSettings.ModActive) return;
-                if (__instance.IsServer())
+                if (__instance.IsServer() && VersionGate.IsValidated(rpc))
                 {
                     SendPinsToClient(rpc);
                     ServerGlobalConfig.SendAllTo(rpc);
@@ -363,13 +364,13 @@ namespace OneMapToRuleThemAll
             }
         }
 
-        // Authorisation gate for client-originated removes. Admins always pass; regular
-        // clients can only remove their own pins (OwnerId matches their UID) or
+        // Authorisation gate for client-originated removes. Admins pass when AdminDeletePlayerPins
+        // is on; otherwise clients can only remove their own pins (OwnerId matches their UID) or
         // unowned ones. Auto-discovery pins (OwnerId "auto") are never removed by clients.
         private static bool ClientCanRemovePin(ZRpc client, SharedPin pin)
         {
             if (pin.OwnerId == "auto") return false;
-            if (AdminCommands.IsAdmin(client)) return true;
+            if (ServerGlobalConfig.ActiveAdminDeletePlayerPins && AdminCommands.IsAdmin(client)) return true;
 
             List<ZNetPeer> peers = Traverse.Create(ZNet.instance).Field("m_peers").GetValue() as List<ZNetPeer>;
             ZNetPeer sender = peers?.FirstOrDefault(p => p.m_rpc == client);
@@ -459,7 +460,7 @@ namespace OneMapToRuleThemAll
                 if (discoveryKeyword != null && !WorldObjectConfig.IsKeywordDiscoveryVisible(discoveryKeyword)) return;
             }
 
-            string displayName = (pin.OwnerId == "auto" && !AutoPinConfig.DiscoveryPinText.Value) ? "" : pin.Name;
+            string displayName = pin.OwnerId == "auto" ? AutoPinConfig.DisplayLabel(pin.Name, discoveryKeyword, pin.Count) : pin.Name;
             var mapPin = MinimapProxy.AddPin(MinimapProxy.Instance, pin.Pos, pin.Type, displayName, false, pin.Checked, 0, new Splatform.PlatformUserID(""));
             if (discoveryKeyword != null) AutoPinConfig.ApplyDiscoveryIcon(mapPin, discoveryKeyword);
         }
@@ -741,7 +742,7 @@ namespace OneMapToRuleThemAll
             {
                 // Remove the matching existing minimap pin before re-adding ours.
                 // Auto-discovery pins match by type and position proximity (names may
-                // differ); all others match exactly.
+                // differ), never a radar pin; all others match exactly.
                 Minimap.PinData existing = null;
                 if (pin.OwnerId == "auto")
                 {
@@ -749,7 +750,7 @@ namespace OneMapToRuleThemAll
                     Minimap.PinType pinType = pin.Type;
                     foreach (Minimap.PinData mmPin in mmPins)
                     {
-                        if (mmPin.m_type == pinType && Utils.DistanceXZ(pinPos, mmPin.m_pos) < 1f)
+                        if (mmPin.m_type == pinType && Utils.DistanceXZ(pinPos, mmPin.m_pos) < 1f && !RadarClusterManager.IsRadarPin(mmPin))
                         {
                             existing = mmPin;
                             break;
@@ -779,7 +780,7 @@ namespace OneMapToRuleThemAll
                 }
                 if (shouldAdd)
                 {
-                    string displayName = (pin.OwnerId == "auto" && !AutoPinConfig.DiscoveryPinText.Value) ? "" : pin.Name;
+                    string displayName = pin.OwnerId == "auto" ? AutoPinConfig.DisplayLabel(pin.Name, discoveryKeyword, pin.Count) : pin.Name;
                     var mapPin = MinimapProxy.AddPin(MinimapProxy.Instance, pin.Pos, pin.Type, displayName, false, pin.Checked, 0, new Splatform.PlatformUserID(""));
                     if (discoveryKeyword != null) AutoPinConfig.ApplyDiscoveryIcon(mapPin, discoveryKeyword);
                 }
@@ -811,7 +812,7 @@ namespace OneMapToRuleThemAll
                 }
                 if (shouldAdd)
                 {
-                    string displayName = (pin.OwnerId == "auto" && !AutoPinConfig.DiscoveryPinText.Value) ? "" : pin.Name;
+                    string displayName = pin.OwnerId == "auto" ? AutoPinConfig.DisplayLabel(pin.Name, discoveryKeyword, pin.Count) : pin.Name;
                     var mapPin = MinimapProxy.AddPin(MinimapProxy.Instance, pin.Pos, pin.Type, displayName, false, pin.Checked, 0, new Splatform.PlatformUserID(""));
                     if (discoveryKeyword != null) AutoPinConfig.ApplyDiscoveryIcon(mapPin, discoveryKeyword);
                 }
@@ -821,13 +822,13 @@ namespace OneMapToRuleThemAll
         }
 
         /// <summary>
-        /// Adds a discovery pin to the minimap with its object icon; the label shows only with
-        /// DiscoveryPinText on. Returns null without a minimap.
+        /// Adds a discovery pin to the minimap with its object icon and the label that
+        /// AutoPinConfig.DisplayLabel shows. Returns null without a minimap.
         /// </summary>
         public static Minimap.PinData AddDiscoveryMinimapPin(Vector3 pos, Minimap.PinType type, string name, string keyword, int count, bool isChecked, bool occludeEnemies)
         {
             if (MinimapProxy.Instance == null) return null;
-            string displayName = AutoPinConfig.DiscoveryPinText.Value ? name : "";
+            string displayName = AutoPinConfig.DisplayLabel(name, keyword, count);
             var mapPin = MinimapProxy.AddPin(MinimapProxy.Instance, pos, type, displayName, false, isChecked, 0, new Splatform.PlatformUserID(""));
             if (keyword != null) AutoPinConfig.ApplyDiscoveryIcon(mapPin, keyword);
             return mapPin;
@@ -894,12 +895,13 @@ namespace OneMapToRuleThemAll
                 }
             }
 
-            // Fallback for auto-discovery pins: match by type and proximity only, ignoring name.
+            // Fallback for auto-discovery pins: match by type and proximity only, ignoring name
+            // (a radar pin in the same place is not one of them).
             if (needle.OwnerId == "auto")
             {
                 foreach (Minimap.PinData mmPin in mmPins)
                 {
-                    if (needle.Type == mmPin.m_type && Utils.DistanceXZ(needle.Pos, mmPin.m_pos) < 1f)
+                    if (needle.Type == mmPin.m_type && Utils.DistanceXZ(needle.Pos, mmPin.m_pos) < 1f && !RadarClusterManager.IsRadarPin(mmPin))
                     {
                         return mmPin;
                     }

@@ -101,9 +101,10 @@ namespace OneMapToRuleThemAll
             return a.Name == b.Name && a.Type == b.Type && SamePlace(a.Pos, b.Pos);
         }
 
+        // A radar pin is the client's own and never the minimap copy of a shared pin.
         public static bool ArePinsEqual(SharedPin a, Minimap.PinData b)
         {
-            return a.Name == b.m_name && a.Type == b.m_type && SamePlace(a.Pos, b.m_pos);
+            return a.Name == b.m_name && a.Type == b.m_type && SamePlace(a.Pos, b.m_pos) && !RadarClusterManager.IsRadarPin(b);
         }
 
         // Within 0.1 units on the ground plane.

@@ -168,6 +168,13 @@ namespace OneMapToRuleThemAll
                 Instance = __instance;
                 // Null unless the field holds a Texture2D.
                 FogTexture = Traverse.Create(__instance).Field("m_fogTexture").GetValue() as Texture2D;
+
+                // On the server whose ZNet woke first, send the pins out (the ZNet.Awake postfix
+                // does it when the minimap woke first). A profile with a saved map for this world
+                // gets them from the SetMapData postfix instead.
+                if (ZNetProxy.ZNetInstance != null && ZNetProxy.IsServer(ZNetProxy.ZNetInstance)
+                    && (Game.instance == null || Game.instance.GetPlayerProfile().GetMapData() == null))
+                    MapPinSynchronizer.SendPinsToClient(null);
             }
         }
     }

@@ -226,6 +226,8 @@ namespace OneMapToRuleThemAll
                 if (!e.ChangedSetting.Definition.Section.StartsWith("Server.", StringComparison.Ordinal)) return;
                 ApplyLiveServerEdit();
             };
+            // The host tells each validated peer whether it is an admin (OnAdminStatus).
+            VersionGate.OnPeerValidated += rpc => rpc.Invoke(MsgAdminStatus, new object[] { AdminCommands.IsAdmin(rpc) });
             // Fills the Active values from the entries at startup. Broadcasting only happens on
             // the host.
             Reload();
@@ -511,12 +513,14 @@ namespace OneMapToRuleThemAll
         }
 
         /// <summary>
-        /// The flag must be cleared before Reload, or ApplyActiveValues would keep the server
-        /// values.
+        /// The flag must be cleared and the client's own entries restored before Reload, or
+        /// ApplyActiveValues would keep the server values.
         /// </summary>
         public static void ResetToLocalConfig()
         {
             UsingServerConfig = false;
+            ServerConfigLock.Restore();
+            ServerConfigLock.SetLocked(false);
             Reload();
         }
 

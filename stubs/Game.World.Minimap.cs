@@ -147,6 +147,13 @@ public partial class Minimap : MonoBehaviour
         m_mapImageSmall.texture = m_fogTexture;
         m_pinRootSmall = (RectTransform)new GameObject("pin_root", typeof(RectTransform)).transform;
         m_pinRootSmall.SetParent(small);
+        // The map image and the pins fill the small panel, so they grow with it.
+        foreach (RectTransform fill in new[] { m_mapImageSmall.rectTransform, m_pinRootSmall })
+        {
+            fill.anchorMin = Vector2.zero;
+            fill.anchorMax = Vector2.one;
+            fill.sizeDelta = Vector2.zero;
+        }
 
         m_largeRoot = new GameObject("large", typeof(RectTransform));
         m_largeRoot.transform.SetParent(transform);

@@ -1,6 +1,7 @@
 // Stand-in for Unity's asset bundles (AssetBundle, AssetBundleCreateRequest). There is no real bundle
-// format here: a bundle is UTF-8 text whose first line is "AssetBundle <name>" and whose other lines are
-// asset paths; each "*.prefab" path gives the bundle a prefab GameObject named after the file.
+// format here: a bundle is UTF-8 text whose first line is "UnityFS <name>" (opening with the signature of
+// Unity's bundle files) and whose other lines are asset paths; each "*.prefab" path gives the bundle a
+// prefab GameObject named after the file.
 // The LoadFrom* methods are the ones the mod patches, with Unity's parameter names.
 using System;
 using System.Collections.Generic;
@@ -13,6 +14,8 @@ namespace UnityEngine
 {
     public partial class AssetBundle : Object
     {
+        private const string Signature = "UnityFS ";
+
         private static readonly List<AssetBundle> s_loaded = new List<AssetBundle>();
 
         private readonly List<string> m_assetNames = new List<string>();
@@ -21,7 +24,7 @@ namespace UnityEngine
         /// <summary>Host side: the text of a bundle holding the given asset paths (see the file comment).</summary>
         public static byte[] Build(string bundleName, params string[] assetPaths)
         {
-            var sb = new StringBuilder("AssetBundle " + bundleName + "\n");
+            var sb = new StringBuilder(Signature + bundleName + "\n");
             foreach (var path in assetPaths)
                 sb.Append(path).Append('\n');
             return Encoding.UTF8.GetBytes(sb.ToString());
@@ -176,12 +179,12 @@ namespace UnityEngine
             if (binary == null)
                 throw new ArgumentNullException(nameof(binary));
             var lines = Encoding.UTF8.GetString(binary).Split('\n').Select(l => l.Trim()).ToArray();
-            if (lines.Length == 0 || !lines[0].StartsWith("AssetBundle "))
+            if (lines.Length == 0 || !lines[0].StartsWith(Signature))
             {
                 Debug.LogError("Failed to read data for the AssetBundle '" + source + "'.");
                 return null;
             }
-            string bundleName = lines[0].Substring("AssetBundle ".Length).Trim();
+            string bundleName = lines[0].Substring(Signature.Length).Trim();
             if (GetAllLoadedAssetBundles().Any(b => b.name == bundleName))
             {
                 Debug.LogError("The AssetBundle '" + source + "' can't be loaded because another AssetBundle with the same files is already loaded.");

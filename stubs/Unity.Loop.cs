@@ -17,6 +17,7 @@ namespace UnityEngine
         internal static float s_deltaTime;
         internal static float s_unscaledDeltaTime;
         internal static int s_frameCount;
+        internal static double s_lastFrameClock = -1;
         internal static readonly Stopwatch s_clock = Stopwatch.StartNew();
 
         public static float time { get { return s_time; } }
@@ -212,7 +213,11 @@ namespace UnityEngine
             Time.s_frameCount++;
             Time.s_deltaTime = deltaTime * Time.timeScale;
             Time.s_time += Time.s_deltaTime;
-            Time.s_unscaledDeltaTime = deltaTime;
+            // As in Unity, the unscaled interval is the real time since the previous frame began, so a
+            // slow frame shows in it; the game time above advances by the host's step.
+            double now = Time.s_clock.Elapsed.TotalSeconds;
+            Time.s_unscaledDeltaTime = Time.s_lastFrameClock < 0 ? deltaTime : (float)(now - Time.s_lastFrameClock);
+            Time.s_lastFrameClock = now;
 
             foreach (var mb in Snapshot())
             {
@@ -263,6 +268,7 @@ namespace UnityEngine
             Time.s_time = 0f;
             Time.s_deltaTime = 0f;
             Time.s_unscaledDeltaTime = 0f;
+            Time.s_lastFrameClock = -1;
             Time.s_frameCount = 0;
             Time.timeScale = 1f;
         }

@@ -44,7 +44,8 @@ namespace OneMapToRuleThemAll.Tests
         [Fact]
         public void ComponentsGiveTheType_AndTheModelKeywordTheGroup_YieldBeforeNameThenTheLongest()
         {
-            GameObject yellow = Prefab("Pickable_Mushroom_yellow");
+            // Its name says Mushroom, its yield says MushroomYellow.
+            GameObject yellow = Prefab("Pickable_Mushroom_cave");
             yellow.AddComponent<Pickable>().m_itemPrefab = Item("MushroomYellow", "Yellow mushroom");
             AssertGroup(yellow, "Pickable", "MushroomYellow");
 
