@@ -67,8 +67,8 @@ namespace OneMapToRuleThemAll.Tests
         /// <summary>The discovery pins of the server's store in the region.</summary>
         private static List<SharedPin> AutoPins() => MapStateRepository.GetPins().Where(p => p.OwnerId == "auto" && InRegion(p.Pos)).ToList();
 
-        private static SharedPin AutoPinNear(float dx, float dz)
-            => AutoPins().FirstOrDefault(p => Utils.DistanceXZ(p.Pos, At(dx, dz)) < AutoPinConfig.ClusterRadiusFor(p.Keyword));
+        private static SharedPin AutoPinNear(string keyword, float dx, float dz)
+            => AutoPins().FirstOrDefault(p => p.Keyword == keyword && Utils.DistanceXZ(p.Pos, At(dx, dz)) < AutoPinConfig.ClusterRadiusFor(keyword));
 
         /// <summary>The host map's discovery pins in the region (radar pins left out).</summary>
         private static List<Minimap.PinData> MapPins()
@@ -131,14 +131,14 @@ namespace OneMapToRuleThemAll.Tests
             Assert.True(_game.FramesUntil(() => AutoPins().Count == 2));
             Ticks();
             Assert.Equal(2, AutoPins().Count);
-            Assert.Equal(Label("Raspberry", 2), AutoPinNear(0f, 0f).Name);
+            Assert.Equal(Label("Raspberry", 2), AutoPinNear("Raspberry", 0f, 0f).Name);
             Assert.Contains(AutoPins(), p => p.Keyword == "Blueberry" && p.Count == 1);
 
             MovePlayer(beyond, 0f);
             Assert.True(_game.FramesUntil(() => AutoPins().Count == 3));
             SharedPin far = AutoPins().Single(p => Utils.DistanceXZ(p.Pos, At(beyond, 0f)) < 1f);
             Assert.Equal(Label("Raspberry", 1), far.Name);
-            Assert.Equal(Label("Raspberry", 2), AutoPinNear(0f, 0f).Name);
+            Assert.Equal(Label("Raspberry", 2), AutoPinNear("Raspberry", 0f, 0f).Name);
         }
 
         [Fact]
@@ -268,7 +268,7 @@ namespace OneMapToRuleThemAll.Tests
 
             Spawn("RaspberryBush", dx, 0f);
             MovePlayer(dx, 0f);
-            Assert.True(_game.FramesUntil(() => AutoPinNear(dx, 0f) != null));
+            Assert.True(_game.FramesUntil(() => AutoPinNear("Raspberry", dx, 0f) != null));
         }
 
         [Fact]
