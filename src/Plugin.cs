@@ -88,7 +88,7 @@ namespace OneMapToRuleThemAll
             ModSettings.IconPrewarmBudget = config.Bind(ClientSection, "IconPrewarmBudget", 3f,
                 "Seconds of rendering spent on missing object icons ahead of time after a world loads.");
             ModSettings.IconPrewarmSettleSeconds = config.Bind(ClientSection, "IconPrewarmSettleSeconds", 20f,
-                "Seconds to wait after a world loads before rendering missing object icons.");
+                "Seconds after a world loads over which the passes that render missing object icons are spread.");
             ModSettings.IconPrewarmAttempts = config.Bind(ClientSection, "IconPrewarmAttempts", 5,
                 "How many passes render missing object icons ahead of time.");
             ModSettings.ActiveExploreFlushInterval = ModSettings.ExploreFlushInterval.Value;

@@ -294,7 +294,7 @@ namespace OneMapToRuleThemAll
             foreach (var e in RowsOf(keywords)) e.Icon = clear ? "" : itemId;
             ObjectCatalog.SaveCache();
             RefreshIcons();
-            ConfigApplyScheduler.Request(ConfigApplyScheduler.Work.RadarReset | ConfigApplyScheduler.Work.AppendPins);
+            ConfigApplyScheduler.Request(ConfigApplyScheduler.Work.RadarReset | ConfigApplyScheduler.Work.ReScan | ConfigApplyScheduler.Work.AppendPins);
             return null;
         }
 

@@ -33,6 +33,7 @@ public partial class DropTable
 
 public partial class CharacterDrop : MonoBehaviour
 {
+    [System.Serializable]
     public class Drop
     {
         public GameObject m_prefab;
