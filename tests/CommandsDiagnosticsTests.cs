@@ -207,6 +207,8 @@ namespace OneMapToRuleThemAll.Tests
         public void RenderIcons_RunsWithoutFailing()
         {
             Assert.Contains("OneMapToRuleThemAll: ", Run("om_rendericons"));
+            // A batch it started renders one prefab a frame; the tests after this one get the renderer back.
+            Assert.True(_game.FramesUntil(() => !HarmonyLib.Traverse.Create(typeof(AdminCommands)).Field<bool>("_renderBatchRunning").Value));
         }
     }
 }
