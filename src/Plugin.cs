@@ -139,6 +139,7 @@ namespace OneMapToRuleThemAll
                     rpc.Register<ZPackage>(ServerGlobalConfig.MsgRadar, ServerGlobalConfig.OnRadarConfig);
                     rpc.Register<bool>(ServerGlobalConfig.MsgAdminStatus, ServerGlobalConfig.OnAdminStatus);
                 }
+                ModSettings.Log?.LogInfo($"[OneMap] {(__instance.IsServer() ? "client-to-server" : "server-to-client")} RPCs registered on the new connection.");
             }
         }
     }
