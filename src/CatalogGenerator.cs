@@ -248,7 +248,7 @@ namespace OneMapToRuleThemAll
                 {
                     if (loc == null || !loc.m_enable || string.IsNullOrEmpty(loc.m_prefabName)) continue;
                     if (!seen.Add(loc.m_prefabName)) continue;
-                    if (AddRow(groups, ClassifyLocation(loc.m_prefabName), loc.m_prefabName, BiomeName(loc.m_biome))) locations++;
+                    if (AddRow(groups, ClassifyLocation(loc.m_prefabName), loc.m_prefabName, CustomPrefabScanner.MapBiome(loc.m_biome) ?? "General")) locations++;
                 }
 
             var sb = new StringBuilder();
@@ -308,20 +308,6 @@ namespace OneMapToRuleThemAll
             }
             group.Prefabs.Add(prefab);
             return true;
-        }
-
-        private static string BiomeName(Heightmap.Biome b)
-        {
-            if ((b & Heightmap.Biome.Meadows) != 0) return "Meadows";
-            if ((b & Heightmap.Biome.BlackForest) != 0) return "BlackForest";
-            if ((b & Heightmap.Biome.Swamp) != 0) return "Swamp";
-            if ((b & Heightmap.Biome.Mountain) != 0) return "Mountain";
-            if ((b & Heightmap.Biome.Plains) != 0) return "Plains";
-            if ((b & Heightmap.Biome.Mistlands) != 0) return "Mistlands";
-            if ((b & Heightmap.Biome.AshLands) != 0) return "AshLands";
-            if ((b & Heightmap.Biome.DeepNorth) != 0) return "DeepNorth";
-            if ((b & Heightmap.Biome.Ocean) != 0) return "Ocean";
-            return "General";
         }
     }
 }

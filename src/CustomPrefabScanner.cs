@@ -537,7 +537,7 @@ namespace OneMapToRuleThemAll
         /// to a single biome. DeepNorth is checked before Ocean here, though BiomeRank puts Ocean
         /// first. Returns null when no listed flag is set.
         /// </summary>
-        private static string MapBiome(Heightmap.Biome b)
+        internal static string MapBiome(Heightmap.Biome b)
         {
             if ((b & Heightmap.Biome.Meadows) != 0) return "Meadows";
             if ((b & Heightmap.Biome.BlackForest) != 0) return "BlackForest";
