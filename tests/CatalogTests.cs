@@ -62,6 +62,7 @@ namespace OneMapToRuleThemAll.Tests
                 MapPinSynchronizer.OnServerRemovePin(null, MapStateRepository.PackPin(pin));
             // The started plug-in gets its own catalog, keywords, identities and toggles back.
             if (_prefabs.Count > 0 || _files.Count > 0) WorldObjectConfig.ReloadCatalogFromDisk();
+            _game.Settle();
         }
 
         private static bool InRegion(Vector3 p) => p.x >= 500f && p.x <= 900f && p.z >= -900f && p.z <= -500f;

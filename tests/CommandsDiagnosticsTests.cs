@@ -49,6 +49,7 @@ namespace OneMapToRuleThemAll.Tests
             }
             HostActions.MovePlayer(_playerStart.x, _playerStart.z);
             _game.Frames(5);
+            _game.Settle();
         }
 
         private static Minimap.PinData MapPin(Vector3 pos)

@@ -37,6 +37,7 @@ namespace OneMapToRuleThemAll.Tests
                 if (go != null) ZNetScene.instance.Destroy(go);
             HostActions.MovePlayer(_playerStart.x, _playerStart.z);
             _game.Frames(5);
+            _game.Settle();
             List<SharedPin> stored = MapStateRepository.GetPins().Where(p => InRegion(p.Pos)).ToList();
             MapStateRepository.GetPins().RemoveAll(p => InRegion(p.Pos));
             foreach (SharedPin pin in stored.Concat(MapStateRepository.ClientPins.Where(p => InRegion(p.Pos)).ToList()))
@@ -84,6 +85,13 @@ namespace OneMapToRuleThemAll.Tests
 
         // Long enough for every watcher near the player to tick a few times.
         private void Ticks() => _game.Frames(40);
+
+        /// <summary>
+        /// The watcher has taken its turn in the player's range (it counts and pins once per visit).
+        /// An object mined out before its watcher's turn is gone only at the end of the next frame,
+        /// and a watcher taking its turn in that frame would pin it anew.
+        /// </summary>
+        private static bool HadItsTurn(GameObject go) => go.GetComponent<ProximityWatcher>().DescribeDecisionState().Contains("inRange=True");
 
         private static ConfigEntry<bool> Toggle(string section, string keySuffix)
         {
@@ -166,10 +174,9 @@ namespace OneMapToRuleThemAll.Tests
         public void MinedOutDepositsLowerTheCountThenLoseThePin_RemainsWaitTheirTurn_AndTheSwitchKeepsIt()
         {
             TestPeer peer = Connect();
-            Spawn("MineRock_Tin", 0f, 0f);
-            Spawn("MineRock_Tin", 5f, 0f);
+            GameObject[] tins = { Spawn("MineRock_Tin", 0f, 0f), Spawn("MineRock_Tin", 5f, 0f) };
             MovePlayer(0f, 0f);
-            Assert.True(_game.FramesUntil(() => AutoPins().Count == 1, peer));
+            Assert.True(_game.FramesUntil(() => AutoPins().Count == 1 && tins.All(HadItsTurn), peer));
             SharedPin tin = AutoPins()[0];
             Assert.Equal(Label("Tin", 2), tin.Name);
 
@@ -185,7 +192,10 @@ namespace OneMapToRuleThemAll.Tests
             MovePlayer(60f, 0f);
             Assert.True(_game.FramesUntil(() => AutoPins().Count == 1));
             HostActions.Hit(At(60f, 0f).x, At(60f, 0f).z);
+            GameObject remains = Object.FindObjectsByType<MineRock5>(FindObjectsSortMode.None).Single(r => InRegion(r.transform.position)).gameObject;
+            _spawned.Add(remains);
             _game.Frames(2);
+            Assert.True(_game.FramesUntil(() => HadItsTurn(remains)));
             Assert.Single(AutoPins());
             HostActions.Hit(At(59f, 0f).x, At(59f, 0f).z);
             HostActions.Hit(At(61f, 0f).x, At(61f, 0f).z);

@@ -68,6 +68,7 @@ namespace OneMapToRuleThemAll.Tests
         {
             ZNet.instance?.Shutdown();
             HostLoop.Frame(GameHost.FrameSeconds);
+            try { Directory.Delete(Root, true); } catch (IOException) { }
         }
     }
 

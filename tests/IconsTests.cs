@@ -71,6 +71,7 @@ namespace OneMapToRuleThemAll.Tests
                     File.Delete(file);
             HostActions.MovePlayer(_playerStart.x, _playerStart.z);
             _game.Frames(5);
+            _game.Settle();
         }
 
         /// <summary>A prefab of flat boxes of the given size at the given offsets; no colour draws magenta.</summary>

@@ -45,6 +45,7 @@ namespace OneMapToRuleThemAll.Tests
             TickBudget.MaxPerFrameEntry.Value = 32;
             HostActions.MovePlayer(_playerStart.x, _playerStart.z);
             _game.Frames(2);
+            _game.Settle();
         }
 
         /// <summary>What the log received since the test began.</summary>

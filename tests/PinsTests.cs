@@ -129,17 +129,18 @@ namespace OneMapToRuleThemAll.Tests
             ServerGlobalConfig.ActiveAdminDeletePlayerPins = true;
             Remove(admin, auto);
             Assert.NotNull(Stored("PinsAuto"));
+            // A removal that is granted is waited for: the request and the news of it travel over loopback.
             Remove(admin, pin);
-            Assert.Null(Stored("PinsOwned"));
-            Assert.Contains(Got(owner, "OM_ServerRemovePin"), p => p.Name == "PinsOwned");
+            Assert.True(_game.FramesUntil(() => Stored("PinsOwned") == null, _peers.ToArray()));
+            Assert.True(_game.FramesUntil(() => Got(owner, "OM_ServerRemovePin").Any(p => p.Name == "PinsOwned"), _peers.ToArray()));
             Assert.DoesNotContain(Got(admin, "OM_ServerRemovePin"), p => p.Name == "PinsOwned");
 
             Remove(other, unowned);
-            Assert.Null(Stored("PinsUnowned"));
+            Assert.True(_game.FramesUntil(() => Stored("PinsUnowned") == null, _peers.ToArray()));
 
             MapPinSynchronizer.OnClientAddPin(null, MapStateRepository.PackPin(pin));
             Remove(owner, pin);
-            Assert.Null(Stored("PinsOwned"));
+            Assert.True(_game.FramesUntil(() => Stored("PinsOwned") == null, _peers.ToArray()));
         }
 
         [Fact]

@@ -42,6 +42,7 @@ namespace OneMapToRuleThemAll.Tests
             ModSettings.ClientDiscoveryEnabled.Value = _discovery;
             MovePlayer(_playerStart);
             _game.FramesUntil(() => RadarPins().Count == 0);
+            _game.Settle();
         }
 
         private GameObject Spawn(string prefab, float dx, float dz)

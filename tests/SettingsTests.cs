@@ -53,10 +53,6 @@ namespace OneMapToRuleThemAll.Tests
             return ConfigCodec.ConfigBundle.ReadFrom(radarConfig).GetFloat("CreatureRadar", -1f);
         }
 
-        /// <summary>Runs frames until the config changes' scheduled work is done, so it does not spill into other tests.</summary>
-        private void Settle() =>
-            _game.FramesUntil(() => Traverse.Create(typeof(ConfigApplyScheduler)).Field("_pending").GetValue<ConfigApplyScheduler.Work>() == ConfigApplyScheduler.Work.None);
-
         [Fact]
         public void AnAdminsEditIsAppliedOnTheServerAndPushedToEveryone_ANonAdminsIsIgnored()
         {
@@ -90,7 +86,7 @@ namespace OneMapToRuleThemAll.Tests
             {
                 File.WriteAllText(adminList, listBefore);
                 ServerGlobalConfig.CreatureRadar.Value = before;
-                Settle();
+                _game.Settle();
             }
         }
 
@@ -155,7 +151,7 @@ namespace OneMapToRuleThemAll.Tests
                 isServer.SetValue(true);
                 ModSettings.LocalPlayerIsAdmin = false;
                 if (ServerGlobalConfig.UsingServerConfig) ServerGlobalConfig.ResetToLocalConfig();
-                Settle();
+                _game.Settle();
             }
         }
 
@@ -222,7 +218,7 @@ namespace OneMapToRuleThemAll.Tests
             {
                 ServerGlobalConfig.ForcePlayerVisibility.Value = true;
                 ZNet.instance.SetPublicReferencePosition(true);
-                Settle();
+                _game.Settle();
             }
         }
     }
