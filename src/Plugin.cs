@@ -73,10 +73,13 @@ namespace OneMapToRuleThemAll
             };
             ModSettings.ShowOtherPlayerPins = config.Bind(ClientSection, "ShowOtherPlayerPins", true,
                 "Show the pins other players placed on the shared map.");
+            ModSettings.ShowOtherPlayerPins.SettingChanged += (_, __) => ConfigApplyScheduler.Request(ConfigApplyScheduler.Work.AppendPins);
             ModSettings.ClientDiscoveryEnabled = config.Bind(ClientSection, "ClientDiscoveryEnabled", true,
                 "Place automatic discovery pins near this player (when the server allows them).");
             ModSettings.ClientRadarEnabled = config.Bind(ClientSection, "ClientRadarEnabled", true,
                 "Show radar pins for nearby objects and creatures (when the server allows them).");
+            ModSettings.ClientDiscoveryEnabled.SettingChanged += (_, __) => ConfigApplyScheduler.Request(ConfigApplyScheduler.Work.ReScan);
+            ModSettings.ClientRadarEnabled.SettingChanged += (_, __) => ConfigApplyScheduler.Request(ConfigApplyScheduler.Work.ReScan);
             ModSettings.ExploreFlushInterval = config.Bind(ClientSection, "ExploreFlushInterval", 1f,
                 "Seconds between sends of newly explored map cells.");
             ModSettings.UpdateThrottleInterval = config.Bind(ClientSection, "UpdateThrottleInterval", 0.25f,

@@ -153,11 +153,13 @@ namespace OneMapToRuleThemAll
             var locR = new List<string>(); var locD = new List<string>();
             var discovery = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
             var radar = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
+            var seen = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
 
             foreach (var e in ObjectCatalog.Load())
             {
-                if (string.IsNullOrEmpty(e.Keyword) || !radar.Add(e.Keyword)) continue;
                 string type = e.Type ?? "";
+                if (string.IsNullOrEmpty(e.Keyword) || !seen.Add(type + "|" + e.Keyword)) continue;
+                radar.Add(e.Keyword);
                 if (type.Equals("Creature", StringComparison.OrdinalIgnoreCase)) continue;
                 bool pinned = !RadarOnlyKeywords.Contains(e.Keyword);
                 if (pinned) discovery.Add(e.Keyword);

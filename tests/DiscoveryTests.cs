@@ -276,9 +276,24 @@ namespace OneMapToRuleThemAll.Tests
                 foreach ((string _, Action<bool> set) in switches) set(true);
             }
 
+            // What the player stands beside while the client switch is off is pinned once it is back on.
+            _game.Settle();
+            ModSettings.ClientDiscoveryEnabled.Value = false;
             Spawn("RaspberryBush", dx, 0f);
             MovePlayer(dx, 0f);
+            Ticks();
+            ModSettings.ClientDiscoveryEnabled.Value = true;
             Assert.True(_game.FramesUntil(() => AutoPinNear("Raspberry", dx, 0f) != null));
+        }
+
+        [Fact]
+        public void ABossAltarGetsADiscoveryPin_ThoughItsBossIsACreatureOfTheSameKeyword()
+        {
+            TestPeer peer = Connect();
+            _spawned.Add(Object.Instantiate(ZoneSystem.instance.GetLocation("Eikthyrnir").m_prefab, At(0f, 0f), Quaternion.identity));
+            MovePlayer(0f, 0f);
+            Assert.True(_game.FramesUntil(() => AutoPins().Any(p => p.Keyword == "Eikthyr"), peer));
+            Assert.True(_game.FramesUntil(() => Got(peer, "OM_ServerAddPin").Any(p => p.Keyword == "Eikthyr"), peer));
         }
 
         [Fact]

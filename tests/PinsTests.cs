@@ -102,6 +102,23 @@ namespace OneMapToRuleThemAll.Tests
         }
 
         [Fact]
+        public void ShowOtherPlayerPinsTakesTheirPinsOffTheMap_AndBackWithThoseThatArrivedMeanwhile()
+        {
+            TestPeer alice = Connect("PinsAlice");
+            alice.Rpc.Invoke("OM_ClientAddPin", MapStateRepository.PackPin(Pin("PinsAlice", 1040f, 1040f, Uid("PinsAlice"))));
+            Assert.True(_game.FramesUntil(() => OnHostMap("PinsAlice") != null, alice));
+            try
+            {
+                ModSettings.ShowOtherPlayerPins.Value = false;
+                Assert.True(_game.FramesUntil(() => OnHostMap("PinsAlice") == null, alice));
+                alice.Rpc.Invoke("OM_ClientAddPin", MapStateRepository.PackPin(Pin("PinsAlice2", 1070f, 1040f, Uid("PinsAlice"))));
+                Assert.True(_game.FramesUntil(() => Stored("PinsAlice2") != null, alice));
+            }
+            finally { ModSettings.ShowOtherPlayerPins.Value = true; }
+            Assert.True(_game.FramesUntil(() => OnHostMap("PinsAlice") != null && OnHostMap("PinsAlice2") != null, alice));
+        }
+
+        [Fact]
         public void OnlyTheOwner_OrAnAdminWhenAdminDeletePlayerPinsIsOn_RemovesAPlayersPin_AndNoClientAnAutoPin()
         {
             TestPeer owner = Connect("PinsOwner");

@@ -203,8 +203,11 @@ namespace OneMapToRuleThemAll.Tests
             Assert.True(_game.FramesUntil(() => RadarPins().Count == 1));
             ModSettings.ClientRadarEnabled.Value = false;
             Assert.True(_game.FramesUntil(() => RadarPins().Count == 0));
+            // A creature that comes near while the switch is off gets its pin once it is back on.
+            Spawn("Boar", -10f, 0f);
+            Ticks();
             ModSettings.ClientRadarEnabled.Value = true;
-            Assert.True(_game.FramesUntil(() => RadarPins().Count == 1));
+            Assert.True(_game.FramesUntil(() => RadarPins().Count == 2));
         }
     }
 }
