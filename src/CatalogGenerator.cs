@@ -75,15 +75,15 @@ namespace OneMapToRuleThemAll
         }
 
         // A zone location is known only by its prefab name: a model location keyword it
-        // carries, else the name itself (variant digits kept, as they name distinct places).
+        // carries, else the keyword the mod scan derives from the name (its catalog row's).
         // A location drops nothing, so it has no icon.
         public static Classified ClassifyLocation(string prefabName)
         {
             string name = PrefabIndex.CleanName(prefabName);
             if (name.Length == 0) return default;
             CatalogEntry row = BestModelRow("Location", name, null);
-            string group = row != null ? row.Keyword : Identifier(name);
-            if (group.Length == 0) return default;
+            string group = row != null ? row.Keyword : CustomPrefabScanner.DeriveLocationKeyword(name);
+            if (string.IsNullOrEmpty(group)) return default;
             return new Classified
             {
                 Tracked = true, GroupId = group, Type = "Location",

@@ -102,12 +102,19 @@ namespace OneMapToRuleThemAll
         private static readonly string[] VanillaLocationSubstrings = { "Runestone", "Vegvisir", "Waymarker", "StartTemple", "Spawn", "TrollCave", "Crypt", "SunkenCrypt", "Grave", "Dolmen", "Ruin", "StoneTower", "StoneCircle", "Henge", "Vendor", "Hildir", "Eikthyr", "GDKing", "GoblinKing", "Bonemass", "DragonQueen", "SeekerQueen", "Fader", "Dvergr", "DvergrTown", "MountainCave", "FrostCave", "DrakeNest", "TarPit", "WoodFarm", "GoblinCamp", "ShipWreck", "ShipSetting", "SwampHut", "FireHole", "AbandonedLogCabin", "MorgenHole", "LeviathanLava", "VoltureNest", "PlaceofMystery", "CharredFortress", "CharredRuins", "CharredTower", "PutridHole", "TrainingArea", "Cultivated", "Meadows_", "BlackForest_", "Swamp_", "Mountain_", "Mountains_", "Plains_", "Mistlands_", "AshLands_", "DeepNorth_", "Ocean_", "Meteorite", "DN_" };
 
         /// <summary>
-        /// This ignores the one-shot flags and runs both scans. It does not rebuild
-        /// ResolvedIdentity or reschedule icon prewarm.
+        /// This ignores the one-shot flags and runs both scans over the catalog files as they
+        /// are now, so a removed file's content is found again. It does not reschedule icon
+        /// prewarm.
         /// </summary>
         public static void RescanNow()
         {
             _writtenThisPass.Clear();
+            // As in RefreshFromNewCatalogFiles, a locked-in server config is not replaced by local files.
+            if (!ServerGlobalConfig.UsingServerConfig)
+            {
+                ObjectCatalog.ClearCache();
+                WorldObjectConfig.ApplyCatalogKeywords();
+            }
             ZNetScene scene = ZNetScene.instance;
             if (scene != null)
             {
@@ -219,9 +226,6 @@ namespace OneMapToRuleThemAll
                             Display = string.IsNullOrEmpty(t.Display) ? t.Keyword : t.Display,
                             Abbr = CatalogGenerator.PascalAbbr(t.Display),
                             Icon = t.Icon ?? "",
-                            // A mod location's keyword is not the group the classifier gives its
-                            // prefabs, so its row names them (the Prefabs override).
-                            Prefabs = t.Type == "Location" ? t.Prefab : "",
                             Source = source,
                             DefaultOff = IsDecorative(t.Type, t.Icon, t.Named),
                         })
@@ -328,9 +332,9 @@ namespace OneMapToRuleThemAll
                     detected[modTag] = list;
                 }
                 // Locations are deduplicated by keyword within a mod, so "Ab_Tower1" and
-                // "Ab_Tower2" both give "Tower", one row that names both prefabs.
-                int known = list.FindIndex(e => string.Equals(e.Keyword, keyword, StringComparison.OrdinalIgnoreCase));
-                if (known >= 0) { list[known] = list[known] with { Prefab = list[known].Prefab + ";" + prefab }; continue; }
+                // "Ab_Tower2" both give "Tower" and only the first prefab is kept.
+                if (list.Any(e => string.Equals(e.Keyword, keyword, StringComparison.OrdinalIgnoreCase)))
+                    continue;
 
                 // Named is always true here, and type Location is neither Tree nor Ore, so
                 // locations are never written default-off.
@@ -366,7 +370,7 @@ namespace OneMapToRuleThemAll
         /// token, then any trailing variation digits (<c>…80</c>), and normalise the
         /// author's own separators out so the keyword is one clean word.
         /// </summary>
-        private static string DeriveLocationKeyword(string name)
+        internal static string DeriveLocationKeyword(string name)
         {
             string rest = name;
 
@@ -562,6 +566,8 @@ namespace OneMapToRuleThemAll
             ObjectCatalog.ClearCache();
             WorldObjectConfig.ApplyCatalogKeywords();
             AutoPinConfig.LoadAbbreviationsFromCatalog();
+            // Objects spawned from now on are identified by the new rows.
+            if (ResolvedIdentity.IsBuilt) ResolvedIdentity.Rebuild();
 
             // The new catalog's keywords aren't in RadarIconLoader._icons until it
             // re-scans the live ObjectDB, and the BIG group catalogs (Plains,

@@ -51,12 +51,12 @@ namespace OneMapToRuleThemAll
                     catch (Exception ex) { ModSettings.Log?.LogWarning($"[OneMap] discovery re-arm failed for '{discoveryKw}': {ex.Message}"); }
                 }
             }
-            // An existing RadarPinComponent is left untouched here, not re-initialized like the
-            // watcher. A radar keyword is only replaced once the strip pass has removed the old
-            // component and a later attach runs.
-            if (radarKw != null && go.GetComponent<RadarPinComponent>() == null && RadarConfig.ClientActive)
+            // An existing RadarPinComponent is re-initialized only when its keyword changed, like
+            // the watcher, so a renamed keyword reaches an already-spawned instance.
+            var radar = go.GetComponent<RadarPinComponent>();
+            if (radarKw != null && (radar == null || radar.Keyword != radarKw) && RadarConfig.ClientActive)
             {
-                try { go.AddComponent<RadarPinComponent>().Initialize(radarKw); }
+                try { (radar ?? go.AddComponent<RadarPinComponent>()).Initialize(radarKw); }
                 catch (Exception ex) { ModSettings.Log?.LogWarning($"[OneMap] radar attach failed for '{radarKw}': {ex.Message}"); }
             }
         }

@@ -144,20 +144,19 @@ namespace OneMapToRuleThemAll.Tests
             ZoneSystem.instance.m_locations.AddRange(_locations);
 
             _game.Host.Execute("om_scanmods");
-            _game.Host.Execute("om_reloadcatalog");
 
-            // Its prefabs and its locations share its catalog file; the locations' row names their prefabs.
+            // Its prefabs and its locations share its catalog file; the two shrines make one row.
             string file = Track(InModFolder(CatGlacierPlugin.Mod + ".catalog.txt"));
+            string[] expected = { "Pickable|Glacierberries|GlacierBerries|", "Location|Shrine|Shrine|" };
             List<CatalogEntry> rows = ObjectCatalog.Parse(file);
-            Assert.Equal(new[] { "Pickable|Glacierberries|GlacierBerries|", "Location|Shrine|Shrine|Cat_Shrine1;Cat_Shrine2" },
-                rows.Select(r => $"{r.Type}|{r.Keyword}|{r.Abbr}|{r.Prefabs}"));
+            Assert.Equal(expected, rows.Select(r => $"{r.Type}|{r.Keyword}|{r.Abbr}|{r.Prefabs}"));
             Assert.All(rows, r => Assert.Equal(CatGlacierPlugin.Mod, r.Source));
             var toggle = (ConfigEntry<bool>)PluginConfig[new ConfigDefinition("Client.Pickables", "CatGlacier.Glacierberries.AutoPin")];
             Assert.Contains(new ConfigDefinition("Server.Locations", "CatGlacier.Shrine.Radar"), PluginConfig.Keys);
 
-            // Its objects get pins labelled by their rows; the object's toggle takes them off the map.
+            // Its objects get pins labelled by their rows at once; the object's toggle takes them off the map.
             Spawn(bush, 0f, 0f);
-            Spawn(_locations[1].m_prefab, 8f, 0f);
+            GameObject tower = Spawn(_locations[1].m_prefab, 8f, 0f);
             HostActions.MovePlayer(Spot.x, Spot.z);
             Assert.True(_game.FramesUntil(() => MapPin("GlacierBerries") != null && AutoPin("Shrine") != null));
             try
@@ -168,6 +167,21 @@ namespace OneMapToRuleThemAll.Tests
             }
             finally { toggle.Value = true; }
             Assert.True(_game.FramesUntil(() => MapPin("GlacierBerries") != null));
+
+            // A keyword renamed in the file reaches the shrine already in the world with one reload.
+            bool RadarPinOnShrine() => HostActions.Pins().Any(p => RadarClusterManager.IsRadarPin(p) && Utils.DistanceXZ(p.m_pos, tower.transform.position) < 0.01f);
+            Assert.True(_game.FramesUntil(RadarPinOnShrine));
+            rows = ObjectCatalog.Parse(file);
+            rows[1].Keyword = "FrostShrine";
+            rows[1].Prefabs = "Cat_Shrine1;Cat_Shrine2";
+            File.WriteAllText(file, ObjectCatalog.Serialize(rows));
+            _game.Host.Execute("om_reloadcatalog");
+            Assert.True(_game.FramesUntil(() => tower.GetComponent<RadarPinComponent>()?.Keyword == "FrostShrine" && RadarPinOnShrine()));
+
+            // The file removed, a re-scan writes it again.
+            File.Delete(file);
+            _game.Host.Execute("om_scanmods");
+            Assert.Equal(expected, ObjectCatalog.Parse(file).Select(r => $"{r.Type}|{r.Keyword}|{r.Abbr}|{r.Prefabs}"));
         }
 
         [Fact]
