@@ -90,7 +90,7 @@ public class GameHost
                 ZNet.instance?.Shutdown();
                 return false;
             case "wait":
-                for (float t = 0; t < F(1); t += FrameSeconds) { Frame(); System.Threading.Thread.Sleep(5); }
+                for (float t = 0; t < F(1); t += FrameSeconds) { Frame(); System.Threading.Thread.Sleep((int)(FrameSeconds * 1000)); }
                 break;
             case "pin":
                 HostActions.PlacePin(F(1), F(2), string.Join(" ", w.Skip(3)));

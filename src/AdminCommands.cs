@@ -178,8 +178,8 @@ namespace OneMapToRuleThemAll
             foreach (var kv in oldMap)
             {
                 // Only keys present in both maps are compared. Added or removed keys trigger
-                // nothing; labels keep their case on the map, so "cu" to "Cu" is a change.
-                if (newMap.TryGetValue(kv.Key, out string newAbbr) && !string.Equals(newAbbr, kv.Value, StringComparison.Ordinal))
+                // nothing, and a change of case only ("cu" to "Cu") counts as unchanged.
+                if (newMap.TryGetValue(kv.Key, out string newAbbr) && !string.Equals(newAbbr, kv.Value, StringComparison.OrdinalIgnoreCase))
                     RelabelPinsForKeyword(kv.Key);
             }
         }
@@ -214,6 +214,17 @@ namespace OneMapToRuleThemAll
             string key    = data.ReadString();
             string itemId = data.ReadString();
             string err    = WorldObjectConfig.SetIcon(key, itemId);
+            // The validated clients' catalogs take the change too.
+            var peers = Traverse.Create(ZNet.instance).Field("m_peers").GetValue() as List<ZNetPeer>;
+            if (err == null && peers != null)
+                foreach (var peer in peers)
+                    if (peer.IsReady() && VersionGate.IsValidated(peer.m_rpc))
+                    {
+                        var change = new ZPackage();
+                        change.Write(key);
+                        change.Write(itemId);
+                        peer.m_rpc.Invoke("OM_ServerSetIcon", new object[] { change });
+                    }
             ReplyToClient(client, new List<string>
             {
                 err == null ? $"OneMapToRuleThemAll: set icon for '{key}' to '{itemId}'." : $"OneMapToRuleThemAll: {err}"
@@ -252,6 +263,13 @@ namespace OneMapToRuleThemAll
             // The map is marked for saving only when something was actually removed.
             if (removed.Count > 0) MapFilePersistence.MapDirty = true;
             ReplyToClient(client, MapStateRepository.SummariseDuplicates(removed));
+        }
+
+        // Client: the server's icon change, applied to this catalog the same way; not sent on.
+        public static void OnServerSetIcon(ZRpc rpc, ZPackage data)
+        {
+            data.SetPos(0);
+            WorldObjectConfig.SetIcon(data.ReadString(), data.ReadString());
         }
 
         // Server broadcast relay method — called on clients with server reply lines

@@ -176,8 +176,6 @@ namespace OneMapToRuleThemAll
 
             ZRpc serverRpc = ZNetProxy.GetServerRPC(ZNetProxy.ZNetInstance);
             if (serverRpc == null) yield break;
-            // A server without the mod has no fog handlers, so nothing is sent to it.
-            if (VersionGate.ConnectedToVanillaServer) yield break;
             // The server answers with chunk 0, which starts the chunk-by-chunk exchange.
             serverRpc.Invoke("OM_ClientRequestInitialMap", new object[] { new ZPackage() });
         }

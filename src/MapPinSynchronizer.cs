@@ -150,6 +150,7 @@ namespace OneMapToRuleThemAll
         {
             static void Postfix(Minimap __instance)
             {
+                PerfGauges.UpdatePinsPasses++;
                 if (!AutoPinConfig.DiscoveryPinObjectIcon.Value) return;
                 if (_iconLookup.Count == 0) return;
 

@@ -137,6 +137,7 @@ namespace OneMapToRuleThemAll
                     rpc.Register<ZPackage>("OM_ServerMapInitial", ExplorationSynchronizer.OnServerMapInitial);
                     rpc.Register<ZPackage>("OM_ServerMapData", ExplorationSynchronizer.OnServerMapData);
                     rpc.Register<ZPackage>("OM_ServerAdminReply", AdminCommands.OnServerAdminReply);
+                    rpc.Register<ZPackage>("OM_ServerSetIcon", AdminCommands.OnServerSetIcon);
                     rpc.Register<ZPackage>(ServerGlobalConfig.MsgMap, ServerGlobalConfig.OnMapConfig);
                     rpc.Register<ZPackage>(ServerGlobalConfig.MsgDiscovery, ServerGlobalConfig.OnDiscoveryConfig);
                     rpc.Register<ZPackage>(ServerGlobalConfig.MsgRadar, ServerGlobalConfig.OnRadarConfig);

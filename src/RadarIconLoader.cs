@@ -263,8 +263,9 @@ namespace OneMapToRuleThemAll
 
             _icons[keyword] = sprite;
             _renderSourced.Add(keyword);
-            // Labels are rebuilt because having an icon changes what the pin text hides.
-            ConfigApplyScheduler.Request(ConfigApplyScheduler.Work.RadarLabels);
+            // Labels are rebuilt because having an icon changes what the pin text hides, and the
+            // discovery pins already on the map take the drawn icon.
+            ConfigApplyScheduler.Request(ConfigApplyScheduler.Work.RadarLabels | ConfigApplyScheduler.Work.AppendPins);
         }
     }
 }

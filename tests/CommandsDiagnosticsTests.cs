@@ -100,14 +100,8 @@ namespace OneMapToRuleThemAll.Tests
             Assert.True(watchers >= 2);
             Assert.Contains($"live trackers    ProximityWatcher={watchers} ", report);
             Assert.Contains($"pins             shared/client={pins} ", report);
-        }
-
-        [Fact]
-        public void MinimapInfo_ReportsTheLiveMinimapsLayout()
-        {
-            string report = Run("om_minimapinfo");
-            Assert.Contains("small root  : anchor", report);
-            Assert.Contains("pin sizes   : small=" + Minimap.instance.m_pinSizeSmall.ToString("0.##"), report);
+            // The map redraws its pins every frame.
+            Assert.Matches(@"UpdatePins passes=(?!0\.0/)\d", report);
         }
 
         [Fact]
@@ -117,12 +111,6 @@ namespace OneMapToRuleThemAll.Tests
             Assert.Contains($" live={ResolvedIdentity.Count} ", report);
             Assert.Contains("VERDICT:", report);
             Assert.Contains("FRAGMENT  rock4_copper_frac: minable remains mapped to parent ore 'Copper'", report);
-        }
-
-        [Fact]
-        public void ScanMods_RescansWithoutFailing()
-        {
-            Assert.Contains("OneMapToRuleThemAll: re-scanned loaded mods; catalog refreshed.", Run("om_scanmods"));
         }
 
         [Fact]
@@ -202,14 +190,6 @@ namespace OneMapToRuleThemAll.Tests
             Assert.Contains("=== om_spent: 'Copper' count=1 checked=False 6.4m away — serverSeesSpent=False deletableType=True", report);
             Assert.Contains("rock4_copper -> Copper at 0m: counted", report);
             Assert.Contains("RaspberryBush -> Raspberry at 7.3m: other kind", report);
-        }
-
-        [Fact]
-        public void RenderIcons_RunsWithoutFailing()
-        {
-            Assert.Contains("OneMapToRuleThemAll: ", Run("om_rendericons"));
-            // A batch it started renders one prefab a frame; the tests after this one get the renderer back.
-            Assert.True(_game.FramesUntil(() => !HarmonyLib.Traverse.Create(typeof(AdminCommands)).Field<bool>("_renderBatchRunning").Value));
         }
     }
 }

@@ -78,7 +78,7 @@ namespace OneMapToRuleThemAll.Tests
 
         private TestPeer Connect(string name)
         {
-            TestPeer peer = _game.Connect(name, "2.8.3", "OM_ServerAdminReply", "OM_ServerRemovePin", "OM_ServerRelabelPin");
+            TestPeer peer = _game.Connect(name, "2.8.3", "OM_ServerAdminReply", "OM_ServerRemovePin", "OM_ServerRelabelPin", "OM_ServerSetIcon");
             Assert.True(peer.Ready);
             _peers.Add(peer);
             return peer;
@@ -165,7 +165,7 @@ namespace OneMapToRuleThemAll.Tests
         }
 
         [Fact]
-        public void AdminClient_SetAbbr_RelabelsTheObjectsPinsForEveryone_CountKept_CaseIncluded()
+        public void AdminClient_SetAbbr_RelabelsTheObjectsPinsForEveryone_CountKept()
         {
             TestPeer admin = Connect(AdminName);
             TestPeer other = Connect("CmdJoe");
@@ -181,12 +181,6 @@ namespace OneMapToRuleThemAll.Tests
             Assert.Equal("Cq", Stored(P2).Name);
             Assert.Equal("Kq 3", OnHostMap(P1).m_name);
             Assert.Equal("Kq", ObjectCatalog.Load().Single(e => e.Keyword == "CmdCopper").Abbr);
-
-            // Labels keep their case on the map, so a change of case alone is a change too.
-            admin.Rpc.Invoke("OM_AdminSetAbbr", Strings("CmdCopper", "KQ"));
-            Assert.True(_game.FramesUntil(() => other.Received["OM_ServerRelabelPin"].Count == 2, admin, other));
-            Assert.Equal("KQ 3", Stored(P1).Name);
-            Assert.Equal("KQ 3", OnHostMap(P1).m_name);
         }
 
         [Fact]
@@ -220,6 +214,20 @@ namespace OneMapToRuleThemAll.Tests
             Assert.Contains("set icon for 'CmdCopper' to 'none'.", Run("om_seticon CmdCopper none"));
             Assert.Equal("", ObjectCatalog.Load().Single(e => e.Keyword == "CmdCopper").Icon);
             Assert.True(_game.FramesUntil(() => OnHostMap(P1) != null && OnHostMap(P1).m_icon?.name != "TinOre"));
+        }
+
+        [Fact]
+        public void AdminClient_SetIcon_ReachesEveryClientsCatalog()
+        {
+            TestPeer admin = Connect(AdminName);
+            TestPeer other = Connect("CmdJoe");
+            admin.Rpc.Invoke("OM_AdminSetIcon", Strings("Tin deposit", "CopperOre"));
+
+            List<string> Changes(TestPeer peer) => peer.Received["OM_ServerSetIcon"].Select(pkg => { pkg.SetPos(0); return pkg.ReadString() + "|" + pkg.ReadString(); }).ToList();
+            Assert.True(_game.FramesUntil(() => Changes(admin).Count > 0 && Changes(other).Count > 0, admin, other));
+            Assert.Equal(new[] { "Tin deposit|CopperOre" }, Changes(other));
+            Assert.Equal(new[] { "Tin deposit|CopperOre" }, Changes(admin));
+            Assert.Equal("CopperOre", ObjectCatalog.Load().Single(e => e.Keyword == "CmdTin").Icon);
         }
 
         [Fact]

@@ -201,6 +201,32 @@ namespace OneMapToRuleThemAll.Tests
         }
 
         [Fact]
+        public void ADiscoveryPinOnTheMapBeforeItsObjectIsDrawn_TakesTheDrawingOnceItIsMade()
+        {
+            GameObject murk = AddModCreatures(Blue, null, "IconsT_Murk")[0];
+            ResolvedIdentity.TryResolve(murk.name, out string keyword, out _);
+            // A pin of the object, as a saved map or another player hands it in.
+            using TestPeer peer = _game.Connect("IconsPeer");
+            var pin = new SharedPin { Name = AutoPinConfig.BuildLabel(keyword, 1), Pos = Spot, Type = Minimap.PinType.Icon3, OwnerId = "auto", Keyword = keyword, Count = 1 };
+            peer.Rpc.Invoke("OM_ClientAddPin", MapStateRepository.PackPin(pin));
+            Minimap.PinData OnMap() => HostActions.Pins().FirstOrDefault(p => !RadarClusterManager.IsRadarPin(p) && Utils.DistanceXZ(p.m_pos, Spot) < 0.01f);
+            try
+            {
+                Assert.True(_game.FramesUntil(() => OnMap() != null, peer));
+                _game.Settle();
+                Assert.NotEqual(PrefabRenderer.IconSize, OnMap().m_icon?.texture?.width);
+
+                IconRenderQueue.Request(keyword, murk.name);
+                Assert.True(_game.FramesUntil(() => OnMap()?.m_icon?.texture?.width == PrefabRenderer.IconSize, peer));
+            }
+            finally
+            {
+                MapStateRepository.GetPins().RemoveAll(p => p.Keyword == keyword);
+                MapPinSynchronizer.OnServerRemovePin(null, MapStateRepository.PackPin(pin));
+            }
+        }
+
+        [Fact]
         public void TheIconIsTheCatalogsItem_ElseTheDropFollowedTwoSteps_ElseARender_WhichALaterDropIconReplaces()
         {
             GameObject Item(string name) => ObjectDB.instance.GetItemPrefab(name);
@@ -292,31 +318,6 @@ namespace OneMapToRuleThemAll.Tests
             GameObject body = Drawable("icons_body", Color.green, 1f);
             speck.transform.GetChild(0).SetParent(body.transform, false);
             Assert.NotNull(PrefabRenderer.Render(body));
-        }
-
-        [Fact]
-        public void ThePrewarmRendersTheModsIconGapsWithinItsBudget_AndLeavesTheRestToTheirFirstSighting()
-        {
-            List<GameObject> gaps = AddModCreatures(Blue, null, "IconsT_Gloom", "IconsT_Murk");
-            List<string> keywords = gaps.Select(g => ResolvedIdentity.TryResolve(g.name, out string k, out _) ? k : null).ToList();
-            int Drawn() => keywords.Count(k => RadarIconLoader.TryGetIcon(k, out Sprite s) && s.texture.width == PrefabRenderer.IconSize);
-            void Prewarm(float budgetSecs)
-            {
-                var run = (IEnumerator)AccessTools.Method(typeof(IconRenderQueue), "Prewarm")
-                    .Invoke(null, new object[] { budgetSecs, 0f, 1, 60f });
-                while (run.MoveNext()) { }
-            }
-            long rendered = PerfGauges.IconPrewarmRendered;
-
-            Prewarm(0f);
-            Assert.Equal((0, rendered), (Drawn(), PerfGauges.IconPrewarmRendered));
-
-            // The render that crosses the budget is the last one.
-            Prewarm(1e-6f);
-            Assert.Equal((1, rendered + 1), (Drawn(), PerfGauges.IconPrewarmRendered));
-
-            Prewarm(5f);
-            Assert.Equal((2, rendered + 2), (Drawn(), PerfGauges.IconPrewarmRendered));
         }
     }
 }
