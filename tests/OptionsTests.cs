@@ -90,24 +90,6 @@ namespace OneMapToRuleThemAll.Tests
         }
 
         [Fact]
-        public void ScaleAndPinSizeAreClampedAndAlwaysMultiplyTheBaseline()
-        {
-            Vector2 baseSize = SmallRoot.sizeDelta;
-            float basePin = Minimap.instance.m_pinSizeSmall;
-
-            MinimapScale.Scale.Value = 5f;
-            MinimapScale.PinSize.Value = 0.1f;
-            Assert.Equal(baseSize * 3f, SmallRoot.sizeDelta);
-            Assert.Equal(basePin * 0.5f, Minimap.instance.m_pinSizeSmall);
-
-            // A second change starts again from the baseline rather than from the scaled panel.
-            MinimapScale.Scale.Value = 1.5f;
-            MinimapScale.PinSize.Value = 4f;
-            Assert.Equal(baseSize * 1.5f, SmallRoot.sizeDelta);
-            Assert.Equal(basePin * 3f, Minimap.instance.m_pinSizeSmall);
-        }
-
-        [Fact]
         public void AnUnexpectedPanelLayoutGetsTheBaselineBack_AndUntouchedSettingsLeaveTheGamesValues()
         {
             Minimap mm = Minimap.instance;

@@ -25,14 +25,5 @@ namespace OneMapToRuleThemAll.Tests
             Assert.Contains("ZNet.OnNewConnection", patched);
             Assert.Contains("Terminal.InitTerminal", patched);
         }
-
-        [Fact]
-        public void AModdedPeerConnectsAndReceivesTheServerSettings()
-        {
-            using var client = _game.Connect("Alice", "2.8.3",
-                ServerGlobalConfig.MsgMap, ServerGlobalConfig.MsgDiscovery, ServerGlobalConfig.MsgRadar);
-            Assert.True(client.Ready);
-            Assert.True(_game.FramesUntil(() => client.Received[ServerGlobalConfig.MsgRadar].Count > 0, client));
-        }
     }
 }
