@@ -110,12 +110,19 @@ public class GameHost
             case "set":
                 SetConfig(w[1], string.Join(" ", w.Skip(2).Take(w.Length - 3)), w[w.Length - 1]);
                 break;
+            case "public":
+                if (!HostActions.ClickPublicPosition(w[1] == "on"))
+                    Say("The share-position toggle is locked");
+                break;
             case "pins":
                 List<Minimap.PinData> pins = Minimap.instance != null ? HostActions.Pins() : new List<Minimap.PinData>();
                 Say($"{pins.Count} pin(s) on the map");
                 foreach (Minimap.PinData p in pins)
                     Say($"  {p.m_type} \"{p.m_name}\" at {p.m_pos.x:0.#} {p.m_pos.z:0.#}" +
-                        (p.m_checked ? " checked" : "") + (p.m_icon != null ? " icon " + p.m_icon.name : ""));
+                        (p.m_checked ? " checked" : "") + (p.m_icon != null ? " icon " + p.m_icon.name : "") +
+                        (p.m_NamePinData?.PinNameText?.font != null ? " font " + p.m_NamePinData.PinNameText.font.name : ""));
+                foreach (Minimap.PinData p in Minimap.instance != null ? Minimap.instance.GetPlayerPins() : pins)
+                    Say($"  player \"{p.m_name}\" at {p.m_pos.x:0.#} {p.m_pos.z:0.#}");
                 break;
             default:
                 Console.instance.TryRunCommand(line);

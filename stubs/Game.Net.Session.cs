@@ -1,7 +1,8 @@
 // Stand-in for the game's session and save files (World, FileHelpers, Utils.GetSaveDataPath, Game,
 // PlayerProfile, FejdStartup): worlds live in <root>/worlds_local/<name>.db and .fwl, player profiles
 // (with each world's map data) in <root>/characters_local/<name>.fch, all as ZPackage bytes; the start
-// menu shows a connection error by printing its text.
+// menu shows a connection error by printing its text. The game's font assets are loaded when the game
+// starts: the map's pin-label font and the mixed-case body font.
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -185,6 +186,9 @@ public partial class Game : MonoBehaviour
 
     private static string s_profileName = "";
 
+    /// <summary>The map's pin-label font; the body font is loaded beside it.</summary>
+    internal static TMP_FontAsset s_pinLabelFont;
+
     private PlayerProfile m_playerProfile;
 
     /// <summary>Host side, before Awake: the local player's profile, named after the player.</summary>
@@ -196,6 +200,11 @@ public partial class Game : MonoBehaviour
     private void Awake()
     {
         instance = this;
+        if (s_pinLabelFont == null)
+        {
+            s_pinLabelFont = new TMP_FontAsset { name = "PinLabel" };
+            new TMP_FontAsset { name = "Valheim-AveriaSerifLibre" };
+        }
         m_playerProfile = new PlayerProfile(s_profileName);
         m_playerProfile.Load();
     }

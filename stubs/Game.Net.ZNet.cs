@@ -4,7 +4,8 @@
 // server answers with its own (or with "Error" and a ConnectionStatus), RPC_PeerInfo runs on both and
 // the peer is ready. A dropped or departing peer is removed from m_peers; a client that loses the
 // server shows the error on the start menu (FejdStartup). The server loads and saves its world and
-// keeps the admin list in <root>/adminlist.txt.
+// keeps the admin list in <root>/adminlist.txt. Every second the server sends every player the players
+// whose position is public ("PlayerList"), which the map shows.
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -96,11 +97,20 @@ public partial class ZNet : MonoBehaviour
         ErrorConnectFailed
     }
 
+    /// <summary>A player whose position is public, as the server lists them.</summary>
+    public struct PublicPlayer
+    {
+        public long m_uid;
+        public string m_name;
+        public Vector3 m_position;
+    }
+
     /// <summary>The game's own version, compared in the PeerInfo handshake.</summary>
     public const string c_gameVersion = "1.0.0";
 
     private const int c_worldVersion = 1;
     private const float c_refPosInterval = 2f;
+    private const float c_playerListInterval = 1f;
 
     public static ZNet instance;
 
@@ -127,6 +137,8 @@ public partial class ZNet : MonoBehaviour
     private Vector3 m_referencePosition = Vector3.zero;
     private bool m_publicReferencePosition;
     private float m_refPosTimer;
+    private List<PublicPlayer> m_publicPlayers = new List<PublicPlayer>();
+    private float m_playerListTimer;
     private bool m_errorShown;
 
     /// <summary>Host side: the next ZNet hosts this world on 127.0.0.1:port (0 picks a free port), with or without a local player.</summary>
@@ -227,7 +239,16 @@ public partial class ZNet : MonoBehaviour
                 Disconnect(peer);
         }
 
-        if (!m_isServer)
+        if (m_isServer)
+        {
+            m_playerListTimer += Time.deltaTime;
+            if (m_playerListTimer >= c_playerListInterval)
+            {
+                m_playerListTimer = 0f;
+                SendPlayerList();
+            }
+        }
+        else
         {
             m_refPosTimer += Time.deltaTime;
             if (m_refPosTimer >= c_refPosInterval)
@@ -259,7 +280,39 @@ public partial class ZNet : MonoBehaviour
         else
         {
             peer.m_rpc.Register<int>("Error", RPC_Error);
+            peer.m_rpc.Register<ZPackage>("PlayerList", RPC_PlayerList);
         }
+    }
+
+    /// <summary>Server: the players whose position is public (its own player too), sent to every joined peer:
+    /// int count, then per player long uid, string name, Vector3 position.</summary>
+    private void SendPlayerList()
+    {
+        m_publicPlayers.Clear();
+        if (!m_isDedicated && m_publicReferencePosition && Game.instance != null)
+            m_publicPlayers.Add(new PublicPlayer { m_uid = m_uid, m_name = Game.instance.GetPlayerProfile().GetName(), m_position = m_referencePosition });
+        foreach (ZNetPeer peer in m_peers)
+            if (peer.IsReady() && peer.m_publicRefPos)
+                m_publicPlayers.Add(new PublicPlayer { m_uid = peer.m_uid, m_name = peer.m_playerName, m_position = peer.m_refPos });
+        ZPackage pkg = new ZPackage();
+        pkg.Write(m_publicPlayers.Count);
+        foreach (PublicPlayer player in m_publicPlayers)
+        {
+            pkg.Write(player.m_uid);
+            pkg.Write(player.m_name);
+            pkg.Write(player.m_position);
+        }
+        foreach (ZNetPeer peer in m_peers)
+            if (peer.IsReady())
+                peer.m_rpc.Invoke("PlayerList", pkg);
+    }
+
+    private void RPC_PlayerList(ZRpc rpc, ZPackage pkg)
+    {
+        m_publicPlayers.Clear();
+        int count = pkg.ReadInt();
+        for (int i = 0; i < count; i++)
+            m_publicPlayers.Add(new PublicPlayer { m_uid = pkg.ReadLong(), m_name = pkg.ReadString(), m_position = pkg.ReadVector3() });
     }
 
     /// <summary>PeerInfo: string version, long uid, string player name, Vector3 reference position,
@@ -488,6 +541,12 @@ public partial class ZNet : MonoBehaviour
     public void SetPublicReferencePosition(bool pub)
     {
         m_publicReferencePosition = pub;
+    }
+
+    /// <summary>The other players whose position is public, as the server last listed them.</summary>
+    public void GetOtherPublicPlayers(List<PublicPlayer> players)
+    {
+        players.AddRange(m_publicPlayers.Where(player => player.m_uid != m_uid));
     }
 
     public bool IsReferencePositionPublic()

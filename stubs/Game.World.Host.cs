@@ -2,7 +2,7 @@
 // actions a player would make): each action goes through the game's own path, so the methods the mod
 // patches run as in play: placing a named pin is a double click on the map plus the name entry
 // (OnMapDblClick, OnPinTextEntered), a click on a pin is OnMapLeftClick/OnMapRightClick, picking is
-// Pickable.Interact, a hit is the object's Damage.
+// Pickable.Interact, a hit is the object's Damage, a click on the share-position toggle is its handler.
 using System.Collections.Generic;
 using UnityEngine;
 
@@ -49,6 +49,17 @@ public static class HostActions
             map.OnMapRightClick();
         else
             map.OnMapLeftClick();
+    }
+
+    /// <summary>Ticks or unticks the map's share-position toggle; false when it is not interactable and takes no click.</summary>
+    public static bool ClickPublicPosition(bool on)
+    {
+        UnityEngine.UI.Toggle toggle = Minimap.instance.m_publicPosition;
+        if (!toggle.interactable)
+            return false;
+        toggle.isOn = on;
+        Minimap.instance.OnTogglePublicPosition();
+        return true;
     }
 
     /// <summary>The pins the map shows.</summary>

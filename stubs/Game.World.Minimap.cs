@@ -1,8 +1,9 @@
 // Stand-in for the game's map (Minimap, its PinData, PinNameData, PinType and MapMode): a 2048 x 2048 grid of
 // explored cells (a BitArray) mirrored in a fog texture, the pins with their UI elements and name labels,
 // the map's clicks and pin-name entry, the periodic exploring around the local player, and the map data
-// (explored cells and saved pins) written to and read from the player profile. Nothing is drawn; the
-// mouse is the world position the host points at (SetCursorWorldPosition).
+// (explored cells and saved pins) written to and read from the player profile, the share-position toggle
+// and the markers of the other players whose position is public. Nothing is drawn; the mouse is the world
+// position the host points at (SetCursorWorldPosition).
 using System.Collections;
 using System.Collections.Generic;
 using System.Runtime.CompilerServices;
@@ -101,12 +102,14 @@ public partial class Minimap : MonoBehaviour
     public Sprite[] m_icons;
 
     private List<PinData> m_pins = new List<PinData>();
+    private List<PinData> m_playerPins = new List<PinData>();
+    private List<ZNet.PublicPlayer> m_publicPlayers = new List<ZNet.PublicPlayer>();
     private PinData m_namePin;
     private PinType m_selectedType = PinType.Icon0;
     private bool[] m_visibleIconTypes;
     private BitArray m_explored;
     private Texture2D m_fogTexture;
-    private Toggle m_publicPosition;
+    internal Toggle m_publicPosition;
     private float m_smallZoom = 0.01f;
     private float m_largeZoom = 0.1f;
     private float m_exploreTimer;
@@ -191,7 +194,30 @@ public partial class Minimap : MonoBehaviour
             m_exploreTimer = 0f;
             Explore(player.transform.position, m_exploreRadius);
         }
+        UpdatePlayerPins();
         UpdatePins();
+    }
+
+    /// <summary>The share-position toggle's handler: the session is told whether this player's position is public.</summary>
+    public void OnTogglePublicPosition()
+    {
+        if (ZNet.instance != null)
+            ZNet.instance.SetPublicReferencePosition(m_publicPosition.isOn);
+    }
+
+    /// <summary>The markers of the other players whose position is public, at their positions.</summary>
+    public List<PinData> GetPlayerPins()
+    {
+        return new List<PinData>(m_playerPins);
+    }
+
+    private void UpdatePlayerPins()
+    {
+        m_publicPlayers.Clear();
+        ZNet.instance?.GetOtherPublicPlayers(m_publicPlayers);
+        m_playerPins.Clear();
+        foreach (ZNet.PublicPlayer other in m_publicPlayers)
+            m_playerPins.Add(new PinData { m_type = PinType.Player, m_name = other.m_name, m_pos = other.m_position });
     }
 
     [MethodImpl(MethodImplOptions.NoInlining)]
@@ -404,7 +430,7 @@ public partial class Minimap : MonoBehaviour
                 pin.m_NamePinData = new PinNameData(pin);
                 GameObject label = new GameObject("PinName", typeof(RectTransform));
                 label.transform.SetParent(pin.m_uiElement);
-                label.AddComponent<TextMeshProUGUI>();
+                label.AddComponent<TextMeshProUGUI>().font = Game.s_pinLabelFont;
                 pin.m_NamePinData.SetTextAndGameObject(label);
             }
             else if (!named && pin.m_NamePinData != null)

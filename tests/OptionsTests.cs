@@ -1,5 +1,6 @@
 using System;
 using System.IO;
+using System.Linq;
 using System.Reflection;
 using System.Threading;
 using BepInEx;
@@ -140,7 +141,7 @@ namespace OneMapToRuleThemAll.Tests
             // The game's font asset, under the name the mod looks for.
             string fontName = (string)typeof(MinimapPinTextCase)
                 .GetField("MixedCaseFontName", BindingFlags.NonPublic | BindingFlags.Static).GetRawConstantValue();
-            var font = new TMP_FontAsset { name = fontName };
+            TMP_FontAsset font = Resources.FindObjectsOfTypeAll<TMP_FontAsset>().Single(f => f.name == fontName);
             ForgetFontLookup();
             Minimap mm = Minimap.instance;
             Minimap.PinData pin = mm.AddPin(Spot + new Vector3(20f, 0f, 0f), Minimap.PinType.Icon0, "CopperVein", false, false);
@@ -153,12 +154,12 @@ namespace OneMapToRuleThemAll.Tests
                 MinimapPinTextCase.PreserveCase.Value = false;
                 mm.SetMapMode(Minimap.MapMode.Small);
                 Assert.True(_game.FramesUntil(() => pin.m_NamePinData?.PinNameText != null));
-                Assert.Null(pin.m_NamePinData.PinNameText.font);
+                Assert.NotNull(pin.m_NamePinData.PinNameText.font);
+                Assert.NotSame(font, pin.m_NamePinData.PinNameText.font);
             }
             finally
             {
                 mm.RemovePin(pin);
-                Object.DestroyImmediate(font);
                 ForgetFontLookup();
             }
         }

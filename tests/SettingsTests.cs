@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
+using System.Linq;
 using BepInEx.Configuration;
 using HarmonyLib;
 using UnityEngine;
@@ -202,17 +203,37 @@ namespace OneMapToRuleThemAll.Tests
         [Fact]
         public void ForcedVisibilityKeepsThePositionPublicAndTheMapToggleLocked_OffLeavesTheChoice()
         {
+            using TestPeer other = _game.Connect("SetVis", "2.8.3", "PlayerList");
+            // Where the server last told the other player the host is, if it told it at all.
+            Vector3? HostSeenAt()
+            {
+                ZPackage list = other.Received["PlayerList"].LastOrDefault();
+                list?.SetPos(0);
+                for (int i = 0, n = list?.ReadInt() ?? 0; i < n; i++)
+                {
+                    list.ReadLong();
+                    string name = list.ReadString();
+                    Vector3 pos = list.ReadVector3();
+                    if (name == "Host") return pos;
+                }
+                return null;
+            }
             Toggle toggle = Traverse.Create(Minimap.instance).Field("m_publicPosition").GetValue<Toggle>();
             Assert.True(toggle.isOn);
             Assert.False(toggle.interactable);
             ZNet.instance.SetPublicReferencePosition(false);
             Assert.True(ZNet.instance.IsReferencePositionPublic());
+            Vector3 at = Player.m_localPlayer.transform.position;
+            other.Received["PlayerList"].Clear();
+            Assert.True(_game.FramesUntil(() => HostSeenAt() is Vector3 seen && Utils.DistanceXZ(seen, at) < 0.01f, other));
 
             ServerGlobalConfig.ForcePlayerVisibility.Value = false;
             try
             {
                 ZNet.instance.SetPublicReferencePosition(false);
                 Assert.False(ZNet.instance.IsReferencePositionPublic());
+                other.Received["PlayerList"].Clear();
+                Assert.True(_game.FramesUntil(() => other.Received["PlayerList"].Count > 0 && HostSeenAt() == null, other));
             }
             finally
             {
