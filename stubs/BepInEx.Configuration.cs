@@ -246,7 +246,6 @@ namespace BepInEx.Configuration
         public ConfigEntryBase this[ConfigDefinition key] => _entries[key];
 
         public event EventHandler<SettingChangedEventArgs> SettingChanged;
-        public event EventHandler ConfigReloaded;
 
         public ConfigEntry<T> Bind<T>(string section, string key, T defaultValue, string description) =>
             Bind(new ConfigDefinition(section, key), defaultValue, new ConfigDescription(description, null));
@@ -278,7 +277,7 @@ namespace BepInEx.Configuration
 
         /// <summary>
         /// Reads the file again: bound settings take its values (raising SettingChanged where one changes),
-        /// the other keys are kept as they are. Raises ConfigReloaded.
+        /// the other keys are kept as they are.
         /// </summary>
         public void Reload()
         {
@@ -309,7 +308,6 @@ namespace BepInEx.Configuration
                 }
             }
             finally { _reloading = false; }
-            ConfigReloaded?.Invoke(this, EventArgs.Empty);
         }
 
         /// <summary>Writes every bound setting and every kept unbound key, sections and keys in order.</summary>

@@ -39,32 +39,17 @@ public partial class ZPackage
 
     public void Write(byte data) { m_writer.Write(data); }
     public void Write(int data) { m_writer.Write(data); }
-    public void Write(uint data) { m_writer.Write(data); }
     public void Write(long data) { m_writer.Write(data); }
     public void Write(float data) { m_writer.Write(data); }
     public void Write(double data) { m_writer.Write(data); }
     public void Write(bool data) { m_writer.Write(data); }
     public void Write(string data) { m_writer.Write(data); }
 
-    public void Write(ZDOID id)
-    {
-        m_writer.Write(id.UserID);
-        m_writer.Write(id.ID);
-    }
-
     public void Write(Vector3 v3)
     {
         m_writer.Write(v3.x);
         m_writer.Write(v3.y);
         m_writer.Write(v3.z);
-    }
-
-    public void Write(Quaternion q)
-    {
-        m_writer.Write(q.x);
-        m_writer.Write(q.y);
-        m_writer.Write(q.z);
-        m_writer.Write(q.w);
     }
 
     public ZPackage ReadPackage()
@@ -81,19 +66,11 @@ public partial class ZPackage
 
     public byte ReadByte() { return m_reader.ReadByte(); }
     public int ReadInt() { return m_reader.ReadInt32(); }
-    public uint ReadUInt() { return m_reader.ReadUInt32(); }
     public long ReadLong() { return m_reader.ReadInt64(); }
     public float ReadSingle() { return m_reader.ReadSingle(); }
     public double ReadDouble() { return m_reader.ReadDouble(); }
     public bool ReadBool() { return m_reader.ReadBoolean(); }
     public string ReadString() { return m_reader.ReadString(); }
-
-    public ZDOID ReadZDOID()
-    {
-        long userID = m_reader.ReadInt64();
-        uint id = m_reader.ReadUInt32();
-        return new ZDOID(userID, id);
-    }
 
     public Vector3 ReadVector3()
     {
@@ -101,15 +78,6 @@ public partial class ZPackage
         float y = m_reader.ReadSingle();
         float z = m_reader.ReadSingle();
         return new Vector3(x, y, z);
-    }
-
-    public Quaternion ReadQuaternion()
-    {
-        float x = m_reader.ReadSingle();
-        float y = m_reader.ReadSingle();
-        float z = m_reader.ReadSingle();
-        float w = m_reader.ReadSingle();
-        return new Quaternion(x, y, z, w);
     }
 
     /// <summary>The whole buffer, whatever the read/write position.</summary>

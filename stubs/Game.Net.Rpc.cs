@@ -143,11 +143,6 @@ public partial class ZRpc : IDisposable
         m_socket = socket;
     }
 
-    public ISocket GetSocket()
-    {
-        return m_socket;
-    }
-
     public bool IsConnected()
     {
         return m_socket != null && m_socket.IsConnected();
@@ -207,16 +202,10 @@ public partial class ZRpc : IDisposable
         switch (value)
         {
             case int v: pkg.Write(v); break;
-            case uint v: pkg.Write(v); break;
-            case long v: pkg.Write(v); break;
-            case float v: pkg.Write(v); break;
             case bool v: pkg.Write(v); break;
             case string v: pkg.Write(v); break;
-            case byte[] v: pkg.Write(v); break;
             case ZPackage v: pkg.Write(v); break;
             case Vector3 v: pkg.Write(v); break;
-            case Quaternion v: pkg.Write(v); break;
-            case ZDOID v: pkg.Write(v); break;
             default: throw new ArgumentException("ZRpc cannot send a parameter of type " + (value == null ? "null" : value.GetType().Name));
         }
     }
@@ -224,16 +213,10 @@ public partial class ZRpc : IDisposable
     private static object Deserialize(Type type, ZPackage pkg)
     {
         if (type == typeof(int)) return pkg.ReadInt();
-        if (type == typeof(uint)) return pkg.ReadUInt();
-        if (type == typeof(long)) return pkg.ReadLong();
-        if (type == typeof(float)) return pkg.ReadSingle();
         if (type == typeof(bool)) return pkg.ReadBool();
         if (type == typeof(string)) return pkg.ReadString();
-        if (type == typeof(byte[])) return pkg.ReadByteArray();
         if (type == typeof(ZPackage)) return pkg.ReadPackage();
         if (type == typeof(Vector3)) return pkg.ReadVector3();
-        if (type == typeof(Quaternion)) return pkg.ReadQuaternion();
-        if (type == typeof(ZDOID)) return pkg.ReadZDOID();
         throw new ArgumentException("ZRpc cannot receive a parameter of type " + type.Name);
     }
 }

@@ -508,11 +508,6 @@ public partial class ZNet : MonoBehaviour
         return m_peers;
     }
 
-    public List<ZNetPeer> GetConnectedPeers()
-    {
-        return m_peers.Where(peer => peer.IsReady()).ToList();
-    }
-
     /// <summary>On a client, the server's peer once the handshake is done; null on the server.</summary>
     public ZNetPeer GetServerPeer()
     {

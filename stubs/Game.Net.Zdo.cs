@@ -1,5 +1,5 @@
 // Stand-in for the game's networked object data (ZDO, ZDOMan, ZNetView): every networked object gets a
-// ZDO holding its prefab hash, position and owner, kept by the session's ZDOMan, which raises
+// ZDO holding its prefab hash and position, kept by the session's ZDOMan, which raises
 // m_onZDODestroyed when one is destroyed. ZDOs are not replicated between processes here.
 using System;
 using System.Collections.Generic;
@@ -10,15 +10,13 @@ public partial class ZDO
     public ZDOID m_uid;
     private int m_prefab;
     private Vector3 m_position;
-    private long m_owner;
     private bool m_valid = true;
 
-    public ZDO(ZDOID id, Vector3 position, int prefab, long owner)
+    public ZDO(ZDOID id, Vector3 position, int prefab)
     {
         m_uid = id;
         m_position = position;
         m_prefab = prefab;
-        m_owner = owner;
     }
 
     public int GetPrefab()
@@ -34,11 +32,6 @@ public partial class ZDO
     public bool IsValid()
     {
         return m_valid;
-    }
-
-    public bool IsOwner()
-    {
-        return m_owner == ZDOMan.GetSessionID();
     }
 
     internal void Invalidate()
@@ -63,15 +56,10 @@ public partial class ZDOMan
         instance = this;
     }
 
-    public static long GetSessionID()
-    {
-        return instance != null ? instance.m_sessionID : 0L;
-    }
-
     public ZDO CreateNewZDO(Vector3 position, int prefabHash)
     {
         ZDOID id = new ZDOID(m_sessionID, m_nextUid++);
-        ZDO zdo = new ZDO(id, position, prefabHash, m_sessionID);
+        ZDO zdo = new ZDO(id, position, prefabHash);
         m_objectsByID[id] = zdo;
         return zdo;
     }
@@ -112,11 +100,6 @@ public partial class ZNetView : MonoBehaviour
     public bool IsValid()
     {
         return m_zdo != null && m_zdo.IsValid();
-    }
-
-    public bool IsOwner()
-    {
-        return IsValid() && m_zdo.IsOwner();
     }
 
     public string GetPrefabName()

@@ -86,7 +86,6 @@ public partial class Character : MonoBehaviour
 public partial class Pickable : MonoBehaviour
 {
     public GameObject m_itemPrefab;
-    public int m_amount = 1;
     public string m_overrideName = "";
     /// <summary>0 for a pickable that never grows back.</summary>
     public float m_respawnTimeMinutes;

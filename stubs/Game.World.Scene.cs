@@ -154,7 +154,7 @@ public partial class Localization
     }
 }
 
-/// <summary>The prefab set, built once per process (prefabs are assets) and again after HostLoop.Reset.</summary>
+/// <summary>The prefab set, built once per process (prefabs are assets).</summary>
 internal static class WorldPrefabs
 {
     private static List<GameObject> s_items;
@@ -172,14 +172,9 @@ internal static class WorldPrefabs
         { "GreydwarfEye", "Greydwarf eye" }, { "TrophyGreydwarf", "Greydwarf trophy" }, { "FishRaw", "Raw fish" }
     };
 
-    private static bool Valid(List<GameObject> prefabs)
-    {
-        return prefabs != null && prefabs.All(prefab => prefab != null);
-    }
-
     public static List<GameObject> Items()
     {
-        if (Valid(s_items))
+        if (s_items != null)
             return s_items;
         s_items = new List<GameObject>();
         for (int i = 0; i < s_itemNames.GetLength(0); i++)
@@ -196,7 +191,7 @@ internal static class WorldPrefabs
 
     public static List<GameObject> WorldObjects()
     {
-        if (Valid(s_worldObjects))
+        if (s_worldObjects != null)
             return s_worldObjects;
         s_worldObjects = new List<GameObject>();
 
@@ -264,7 +259,7 @@ internal static class WorldPrefabs
 
     public static List<ZoneSystem.ZoneLocation> Locations()
     {
-        if (s_locations != null && s_locations.All(location => location.m_prefab != null))
+        if (s_locations != null)
             return s_locations;
         s_locations = new List<ZoneSystem.ZoneLocation>();
         AddLocation("Eikthyrnir", Heightmap.Biome.Meadows);

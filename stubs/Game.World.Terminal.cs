@@ -15,12 +15,10 @@ public partial class Terminal : MonoBehaviour
     public class ConsoleEventArgs
     {
         public string[] Args;
-        public string FullLine;
         public Terminal Context;
 
         public ConsoleEventArgs(string line, Terminal context)
         {
-            FullLine = line;
             Context = context;
             Args = line.Split(new[] { ' ' }, StringSplitOptions.RemoveEmptyEntries);
         }
@@ -47,17 +45,13 @@ public partial class Terminal : MonoBehaviour
     {
         public string Command;
         public string Description;
-        public bool IsCheat;
-        public bool OnlyAdmin;
 
         private readonly ConsoleEvent m_action;
 
-        public ConsoleCommand(string command, string description, ConsoleEvent action, bool isCheat = false, bool onlyAdmin = false)
+        public ConsoleCommand(string command, string description, ConsoleEvent action)
         {
             Command = command.ToLowerInvariant();
             Description = description;
-            IsCheat = isCheat;
-            OnlyAdmin = onlyAdmin;
             m_action = action;
             commands[Command] = this;
         }
@@ -103,7 +97,7 @@ public partial class Terminal : MonoBehaviour
                 pos = Vector3.zero;
             UnityEngine.Object.Instantiate(prefab, pos, Quaternion.identity);
             args.Context.AddString("Spawning object " + args[1] + " at " + pos);
-        }, isCheat: true);
+        });
 
         new ConsoleCommand("goto", "[x z] - teleports you to x z", args =>
         {
@@ -111,7 +105,7 @@ public partial class Terminal : MonoBehaviour
                 return;
             Player.m_localPlayer.TeleportTo(new Vector3(x, 0f, z));
             args.Context.AddString("Teleported to " + x.ToString(CultureInfo.InvariantCulture) + " " + z.ToString(CultureInfo.InvariantCulture));
-        }, isCheat: true);
+        });
 
         new ConsoleCommand("exploremap", "explores the whole map", args =>
         {
@@ -119,7 +113,7 @@ public partial class Terminal : MonoBehaviour
                 return;
             Minimap.instance.ExploreAll();
             args.Context.AddString("Map explored");
-        }, isCheat: true);
+        });
 
         new ConsoleCommand("save", "saves the world and your character", args =>
         {
@@ -130,7 +124,7 @@ public partial class Terminal : MonoBehaviour
             }
             ZNet.instance?.Save(false);
             args.Context.AddString("World saved");
-        }, onlyAdmin: true);
+        });
     }
 
     /// <summary>Runs a typed line: its first word names the command, the rest are its arguments.</summary>

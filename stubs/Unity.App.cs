@@ -40,14 +40,6 @@ namespace UnityEngine
         {
             return minInclusive + (float)s_random.NextDouble() * (maxInclusive - minInclusive);
         }
-
-        /// <summary>An int in [minInclusive, maxExclusive).</summary>
-        public static int Range(int minInclusive, int maxExclusive)
-        {
-            if (maxExclusive <= minInclusive)
-                return minInclusive;
-            return s_random.Next(minInclusive, maxExclusive);
-        }
     }
 
     public static partial class Resources
@@ -97,7 +89,6 @@ namespace UnityEngine.SceneManagement
     /// <summary>The one scene every object lives in.</summary>
     public partial struct Scene
     {
-        public string name { get { return "main"; } }
     }
 }
 

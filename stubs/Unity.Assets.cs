@@ -201,11 +201,6 @@ namespace UnityEngine
             s_loaded.Add(bundle);
             return bundle;
         }
-
-        internal static void ForgetAll()
-        {
-            s_loaded.Clear();
-        }
     }
 
     /// <summary>The bundle is read at once; the request reports done from the next frame on, or when assetBundle is read.</summary>

@@ -753,19 +753,6 @@ namespace UnityEngine
                 co.Stop();
             m_coroutines.Clear();
         }
-
-        // ---- Invoke ----
-
-        /// <summary>Calls the named method (any visibility, no parameters) after time seconds, then every repeatRate seconds.</summary>
-        public void InvokeRepeating(string methodName, float time, float repeatRate)
-        {
-            HostLoop.ScheduleInvoke(this, methodName, time, repeatRate);
-        }
-
-        public void CancelInvoke()
-        {
-            HostLoop.CancelInvokes(this);
-        }
     }
 
     public partial class Transform : Component, IEnumerable

@@ -1,8 +1,8 @@
 // Stand-in for Unity's graphics (Texture2D, RenderTexture, Sprite, Graphics.Blit, ImageConversion, Camera,
 // Light, Renderer, MeshFilter, Mesh, Material): textures hold real RGBA pixels (rows bottom-up, as Unity),
-// EncodeToPNG writes a real PNG, and Camera.Render does no shading: it fills the screen rectangle that each
-// visible renderer's world bounds project to with the renderer's plain colour (magenta without a material)
-// and clears the rest to the camera's background colour.
+// EncodeToPNG writes a real PNG and LoadImage reads one back, and Camera.Render does no shading: it fills
+// the screen rectangle that each visible renderer's world bounds project to with the renderer's plain
+// colour (magenta without a material) and clears the rest to the camera's background colour.
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -224,6 +224,86 @@ namespace UnityEngine
             }
         }
 
+        /// <summary>Decodes a real PNG (8-bit RGB or RGBA, not interlaced, the form EncodeToPNG writes) into the
+        /// texture, resizing it as Unity does.</summary>
+        public static bool LoadImage(this Texture2D tex, byte[] data)
+        {
+            if (tex == null || data == null || data.Length < 8 || data[0] != 0x89 || data[1] != 0x50)
+                return false;
+            int w = 0, h = 0, channels = 0;
+            var idat = new MemoryStream();
+            for (int pos = 8; pos + 8 <= data.Length;)
+            {
+                int len = GetInt(data, pos);
+                string type = System.Text.Encoding.ASCII.GetString(data, pos + 4, 4);
+                int body = pos + 8;
+                if (len < 0 || body + len > data.Length)
+                    return false;
+                if (type == "IHDR")
+                {
+                    w = GetInt(data, body);
+                    h = GetInt(data, body + 4);
+                    if (data[body + 8] != 8 || data[body + 12] != 0)
+                        return false;
+                    channels = data[body + 9] == 6 ? 4 : data[body + 9] == 2 ? 3 : 0;
+                }
+                else if (type == "IDAT")
+                    idat.Write(data, body, len);
+                else if (type == "IEND")
+                    break;
+                pos = body + len + 4;
+            }
+            if (w <= 0 || h <= 0 || channels == 0 || idat.Length < 2)
+                return false;
+
+            int stride = w * channels;
+            var raw = new byte[h * (stride + 1)];
+            idat.Position = 2; // zlib header; DeflateStream reads the raw stream after it
+            using (var inflate = new DeflateStream(idat, CompressionMode.Decompress))
+            {
+                int read = 0, n;
+                while (read < raw.Length && (n = inflate.Read(raw, read, raw.Length - read)) > 0)
+                    read += n;
+                if (read < raw.Length)
+                    return false;
+            }
+
+            var rows = new byte[h * stride];
+            for (int row = 0; row < h; row++)
+            {
+                int filter = raw[row * (stride + 1)];
+                for (int i = 0; i < stride; i++)
+                {
+                    int x = raw[row * (stride + 1) + 1 + i];
+                    int a = i >= channels ? rows[row * stride + i - channels] : 0;
+                    int b = row > 0 ? rows[(row - 1) * stride + i] : 0;
+                    int c = i >= channels && row > 0 ? rows[(row - 1) * stride + i - channels] : 0;
+                    switch (filter)
+                    {
+                        case 1: x += a; break;
+                        case 2: x += b; break;
+                        case 3: x += (a + b) / 2; break;
+                        case 4:
+                            int p = a + b - c, pa = Math.Abs(p - a), pb = Math.Abs(p - b), pc = Math.Abs(p - c);
+                            x += pa <= pb && pa <= pc ? a : pb <= pc ? b : c;
+                            break;
+                    }
+                    rows[row * stride + i] = (byte)x;
+                }
+            }
+
+            tex.Allocate(w, h);
+            for (int row = 0; row < h; row++)
+                for (int x = 0; x < w; x++)
+                {
+                    int o = row * stride + x * channels;
+                    // PNG rows run top-down; the texture's row 0 is the bottom one.
+                    tex.m_pixels[(h - 1 - row) * w + x] =
+                        new Color32(rows[o], rows[o + 1], rows[o + 2], channels == 4 ? rows[o + 3] : (byte)255);
+                }
+            return true;
+        }
+
         private static byte[] Zlib(byte[] data)
         {
             using (var ms = new MemoryStream())
@@ -287,6 +367,11 @@ namespace UnityEngine
             b[at + 1] = (byte)(v >> 16);
             b[at + 2] = (byte)(v >> 8);
             b[at + 3] = (byte)v;
+        }
+
+        private static int GetInt(byte[] b, int at)
+        {
+            return (b[at] << 24) | (b[at + 1] << 16) | (b[at + 2] << 8) | b[at + 3];
         }
     }
 
@@ -428,10 +513,6 @@ namespace UnityEngine
 
         public float farClipPlane { get; set; } = 1000f;
 
-        public bool orthographic { get; set; }
-
-        public float orthographicSize { get; set; } = 5f;
-
         public int cullingMask { get; set; } = -1;
 
         public RenderTexture targetTexture { get; set; }
@@ -441,7 +522,7 @@ namespace UnityEngine
         {
             float aspect = (float)pixelWidth / pixelHeight;
             var local = Quaternion.Inverse(transform.rotation) * (position - transform.position);
-            float halfH = orthographic ? orthographicSize : local.z * Mathf.Tan(fieldOfView * 0.5f * Mathf.Deg2Rad);
+            float halfH = local.z * Mathf.Tan(fieldOfView * 0.5f * Mathf.Deg2Rad);
             float halfW = halfH * aspect;
             float nx = halfW != 0f ? local.x / halfW : 0f;
             float ny = halfH != 0f ? local.y / halfH : 0f;

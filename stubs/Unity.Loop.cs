@@ -1,7 +1,6 @@
 // Stand-in for Unity's player loop, Time, coroutines and yield instructions, plus the host-side driver
 // HostLoop (not Unity API): HostLoop.Frame(deltaTime) runs one whole frame (Start for new scripts, Update,
-// InvokeRepeating timers, coroutines, LateUpdate, the destroy queue); HostLoop.Reset() destroys every
-// object between tests; HostLoop.CreatePrefab makes a prefab asset outside the scene.
+// coroutines, LateUpdate, the destroy queue); HostLoop.CreatePrefab makes a prefab asset outside the scene.
 using System;
 using System.Collections;
 using System.Collections.Generic;
@@ -196,18 +195,8 @@ namespace UnityEngine
         private static readonly List<KeyValuePair<Object, float>> s_destroyQueue = new List<KeyValuePair<Object, float>>();
         private static readonly Dictionary<string, MethodInfo> s_messages = new Dictionary<string, MethodInfo>();
         private static readonly List<AsyncOperation> s_pending = new List<AsyncOperation>();
-        private static readonly List<InvokeEntry> s_invokes = new List<InvokeEntry>();
 
-        private sealed class InvokeEntry
-        {
-            public MonoBehaviour Target;
-            public string Method;
-            public float Due;
-            public float Repeat;
-        }
-
-        /// <summary>Runs one whole frame: advances Time, then Start, Update, InvokeRepeating calls that are due,
-        /// finishes pending asset loads, resumes coroutines, LateUpdate, and destroys what Destroy queued.</summary>
+        /// <summary>Runs one whole frame: advances Time, then Start, Update, finishes pending asset loads, resumes coroutines, LateUpdate, and destroys what Destroy queued.</summary>
         public static void Frame(float deltaTime)
         {
             Time.s_frameCount++;
@@ -232,7 +221,6 @@ namespace UnityEngine
                 if (mb.m_started && Runs(mb))
                     mb.InvokeMessage("Update");
             }
-            RunInvokes();
             foreach (var op in s_pending.ToArray())
                 op.Finish();
             s_pending.Clear();
@@ -243,34 +231,6 @@ namespace UnityEngine
                     mb.InvokeMessage("LateUpdate");
             }
             FlushDestroyQueue();
-        }
-
-        /// <summary>Destroys every object and clears the queues; Time starts again from zero.</summary>
-        public static void Reset()
-        {
-            foreach (var obj in Object.s_live.Values.ToArray())
-            {
-                if (obj is GameObject go && !go.m_destroyed && go.transform.parent == null)
-                    go.DestroyNow();
-            }
-            foreach (var obj in Object.s_live.Values.ToArray())
-            {
-                if (!obj.m_destroyed)
-                    obj.DestroyNow();
-            }
-            Object.s_live.Clear();
-            s_scripts.Clear();
-            s_destroyQueue.Clear();
-            s_pending.Clear();
-            s_invokes.Clear();
-            AssetBundle.ForgetAll();
-            RenderTexture.active = null;
-            Time.s_time = 0f;
-            Time.s_deltaTime = 0f;
-            Time.s_unscaledDeltaTime = 0f;
-            Time.s_lastFrameClock = -1;
-            Time.s_frameCount = 0;
-            Time.timeScale = 1f;
         }
 
         /// <summary>A new prefab asset: a GameObject outside the scene. Its scripts get no life-cycle calls and
@@ -316,7 +276,6 @@ namespace UnityEngine
         internal static void Unregister(MonoBehaviour mb)
         {
             s_scripts.Remove(mb);
-            CancelInvokes(mb);
         }
 
         internal static void QueueDestroy(Object obj, float delay)
@@ -354,30 +313,6 @@ namespace UnityEngine
                 }
                 s_messages[key] = found;
                 return found;
-            }
-        }
-
-        internal static void ScheduleInvoke(MonoBehaviour target, string method, float delay, float repeat)
-        {
-            s_invokes.Add(new InvokeEntry { Target = target, Method = method, Due = Time.s_time + delay, Repeat = repeat });
-        }
-
-        internal static void CancelInvokes(MonoBehaviour target)
-        {
-            s_invokes.RemoveAll(i => ReferenceEquals(i.Target, target));
-        }
-
-        /// <summary>Due calls run while their script's object is active (a disabled script is still invoked, as in Unity).</summary>
-        private static void RunInvokes()
-        {
-            foreach (var entry in s_invokes.ToArray())
-            {
-                if (entry.Due > Time.s_time || !s_invokes.Contains(entry))
-                    continue;
-                entry.Due += entry.Repeat;
-                if (entry.Target.m_destroyed || !entry.Target.gameObject.Live)
-                    continue;
-                entry.Target.InvokeMessage(entry.Method);
             }
         }
 
