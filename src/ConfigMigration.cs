@@ -76,10 +76,11 @@ namespace OneMapToRuleThemAll
                         }
                         merged = sb.ToString();
                     }
-                    RenameOld(oldPath);
                 }
 
                 File.WriteAllText(unifiedPath, merged, Encoding.UTF8);
+                // Renamed only once its values are written, so a failed write is retried next start.
+                if (hasLegacySettings) RenameOld(oldPath);
                 // Reload makes the ConfigFile reread the text just written to disk.
                 config.Reload();
 

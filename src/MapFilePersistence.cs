@@ -33,8 +33,7 @@ namespace OneMapToRuleThemAll
             // The null guards come first, so a skipped save leaves MapDirty set for the next
             // attempt.
             if (!MapDirty) return;
-            // Cleared before the write, so a failed write is not tried again until something sets
-            // MapDirty again.
+            // Cleared before the write; a failed write sets it again, so the next save retries.
             MapDirty = false;
 
             try
@@ -48,6 +47,7 @@ namespace OneMapToRuleThemAll
             }
             catch (Exception ex)
             {
+                MapDirty = true;
                 ModSettings.Log?.LogError($"[MapFilePersistence] Save failed: {ex.Message}");
             }
         }

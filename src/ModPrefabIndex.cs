@@ -366,11 +366,19 @@ namespace OneMapToRuleThemAll
 
             if (cap.FilePath != null)
             {
-                // This is a plain prefix comparison on normalized full paths.
+                // A prefix comparison on normalized full paths, up to a separator so that a sibling
+                // folder whose name merely starts the same does not match; the deepest folder wins.
+                string? owner = null;
+                int ownerLength = -1;
                 foreach (KeyValuePair<string, string> kv in _pluginByFolder)
-                    if (cap.FilePath.StartsWith(kv.Key,
+                    if (kv.Key.Length > ownerLength && cap.FilePath.StartsWith(
+                            kv.Key.TrimEnd(Path.DirectorySeparatorChar) + Path.DirectorySeparatorChar,
                             System.StringComparison.OrdinalIgnoreCase))
-                        return kv.Value;
+                    {
+                        owner = kv.Value;
+                        ownerLength = kv.Key.Length;
+                    }
+                return owner;
             }
 
             return null;

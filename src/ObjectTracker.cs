@@ -1,4 +1,5 @@
 using System;
+using System.Runtime.CompilerServices;
 using HarmonyLib;
 using UnityEngine;
 
@@ -19,6 +20,11 @@ namespace OneMapToRuleThemAll
         /// </summary>
         private static Action<ZDO> _zdoHandler;
         private static ZDOMan _subscribedTo;
+        /// <summary>
+        /// Veins already identified as tracked, so the update catch-up skips them even when no
+        /// component could attach (client switches off).
+        /// </summary>
+        private static readonly ConditionalWeakTable<MineRock5, object> _trackedVeins = new ConditionalWeakTable<MineRock5, object>();
 
         private static void AttachTrackers(GameObject go, string discoveryKw, string radarKw, float discoveryRadius)
         {
@@ -255,6 +261,7 @@ namespace OneMapToRuleThemAll
             // MineRock5 shares MineRock identification.
             var ident = WorldObjectIdentification.IdentifyMineRock(instance.gameObject);
             if (!ident.Result.IsTracked) return;
+            _trackedVeins.GetValue(instance, _ => new object());
 
             // For ores, the presence of a live vein un-checks the nearby pin, so a loaded or
             // respawned vein reads as not yet found.
@@ -425,10 +432,11 @@ namespace OneMapToRuleThemAll
                 {
                     if (__instance == null) return;
                     var go = __instance.gameObject;
-                    // Either component means this instance was already tracked. Returning here
-                    // keeps the un-check and attach from repeating on every update.
+                    // Either component, or an earlier identification, means this instance was
+                    // already tracked. Returning here keeps the un-check and attach from repeating
+                    // on every update.
                     if (go.GetComponent<ProximityWatcher>() != null ||
-                        go.GetComponent<RadarPinComponent>() != null) return;
+                        go.GetComponent<RadarPinComponent>() != null || _trackedVeins.TryGetValue(__instance, out _)) return;
                     // placePin is true, so an ore vein caught up here also has its nearby pin
                     // un-checked, once.
                     TryTrackMineRock5(__instance, placePin: true);

@@ -152,7 +152,8 @@ namespace OneMapToRuleThemAll
         private static Sprite RenderClone(GameObject spawn, Vector3 size)
         {
             RenderTexture previous = RenderTexture.active;
-            RenderTexture rt = RenderTexture.GetTemporary(IconSize, IconSize);
+            // A 24-bit depth buffer, so faces behind others are hidden.
+            RenderTexture rt = RenderTexture.GetTemporary(IconSize, IconSize, 24);
             Texture2D texture = null;
             var keepTexture = false;
             try

@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.IO;
 using BepInEx.Configuration;
 using HarmonyLib;
@@ -199,15 +200,23 @@ namespace OneMapToRuleThemAll
             {
                 string path = config.ConfigFilePath;
                 if (string.IsNullOrEmpty(path) || !File.Exists(path)) return;
+                string section = "";
                 foreach (var raw in File.ReadAllLines(path))
                 {
                     string line = raw.Trim();
+                    if (line.StartsWith("[", StringComparison.Ordinal)) section = line.Trim('[', ']');
                     // Any section is matched. The first matching line decides, and the loop stops
                     // there. An unparsable value leaves the bound value untouched.
                     if (!line.StartsWith("1. CritterRadar", StringComparison.Ordinal)) continue;
                     int eq = line.IndexOf('=');
-                    if (eq > 0 && float.TryParse(line.Substring(eq + 1).Trim(), out float radius))
+                    // The file writes numbers in the invariant culture.
+                    if (eq > 0 && float.TryParse(line.Substring(eq + 1).Trim(), NumberStyles.Float, CultureInfo.InvariantCulture, out float radius))
+                    {
                         CreatureRadar.Value = radius;
+                        // The older key is dropped once carried over, so a later start keeps the
+                        // user's own CreatureRadar.
+                        config.Remove(config.Bind(section, line.Substring(0, eq).Trim(), radius).Definition);
+                    }
                     return;
                 }
             }

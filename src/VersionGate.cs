@@ -25,8 +25,8 @@ namespace OneMapToRuleThemAll
         /// </summary>
         private const string RpcVersion = "OM_Version";
 
-        // Tracks server-side peers we have validated against the local build.
-        // Cleared on Shutdown so a stale entry never lets a previously-validated
+        // Tracks server-side peers we have validated against the local build,
+        // each dropped when it disconnects. Cleared on Shutdown so a stale entry never lets a previously-validated
         // peer slide in after a server reset.
         private static readonly HashSet<ZRpc> _validatedPeers = new HashSet<ZRpc>();
 
@@ -159,6 +159,13 @@ namespace OneMapToRuleThemAll
 
                 OnPeerValidated?.Invoke(rpc);
             }
+        }
+
+        // A peer that leaves is dropped, so the set holds connected peers only.
+        [HarmonyPatch(typeof(ZNet), "Disconnect")]
+        private static class DisconnectPatch
+        {
+            private static void Postfix(ZNetPeer peer) => _validatedPeers.Remove(peer?.m_rpc);
         }
 
         [HarmonyPatch(typeof(ZNet), "Shutdown")]

@@ -275,6 +275,14 @@ namespace BepInEx.Configuration
             return entry;
         }
 
+        /// <summary>Drops a bound setting, so the file is written without it.</summary>
+        public bool Remove(ConfigDefinition key)
+        {
+            bool removed = _entries.Remove(key);
+            if (SaveOnConfigSet) Save();
+            return removed;
+        }
+
         /// <summary>
         /// Reads the file again: bound settings take its values (raising SettingChanged where one changes),
         /// the other keys are kept as they are.

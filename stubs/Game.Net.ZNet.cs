@@ -404,6 +404,7 @@ public partial class ZNet : MonoBehaviour
         peer.m_publicRefPos = publicRefPos;
     }
 
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public void Disconnect(ZNetPeer peer)
     {
         if (!m_peers.Remove(peer))

@@ -144,9 +144,9 @@ namespace UnityEngine
             set { s_active = value; }
         }
 
-        public static RenderTexture GetTemporary(int width, int height)
+        public static RenderTexture GetTemporary(int width, int height, int depthBuffer = 0)
         {
-            var rt = new RenderTexture(width, height, 0);
+            var rt = new RenderTexture(width, height, depthBuffer);
             rt.name = "TempBuffer " + rt.GetInstanceID() + " " + width + "x" + height;
             return rt;
         }

@@ -288,10 +288,14 @@ namespace OneMapToRuleThemAll.Tests
         {
             string folder = RegisterMod();
             string elsewhere = Path.GetTempPath();
+            // A folder beside the plug-in's whose name starts with the plug-in folder's name.
+            string sibling = Directory.CreateDirectory(folder + "Sibling").FullName;
             ModPrefabIndex.Capturing = true;
             AssetBundle.LoadFromFile(WriteBundle(folder, "assets/a/Cat_AttrInside.prefab", "assets/a/Cat_AttrNotes.txt"));
             AssetBundle.LoadFromFileAsync(WriteBundle(folder, "assets/a/Cat_AttrAsync.prefab"));
             AssetBundle.LoadFromFile(WriteBundle(elsewhere, "assets/a/Cat_AttrOutside.prefab"));
+            string siblingBundle = WriteBundle(sibling, "assets/a/Cat_AttrSibling.prefab");
+            AssetBundle.LoadFromFile(siblingBundle);
             ModPrefabIndex.Build();
             Assert.False(ModPrefabIndex.Capturing);
 
@@ -300,12 +304,15 @@ namespace OneMapToRuleThemAll.Tests
             Assert.True(ModPrefabIndex.TryGetMod("cat_attrasync", out mod));
             Assert.Equal(CatGlacierPlugin.Mod, mod);
             Assert.False(ModPrefabIndex.TryGetMod("Cat_AttrOutside", out _));
+            Assert.False(ModPrefabIndex.TryGetMod("Cat_AttrSibling", out _));
             Assert.False(ModPrefabIndex.TryGetMod("Cat_AttrNotes", out _));
 
             // Once the index is built, loads are no longer captured.
             AssetBundle.LoadFromFile(WriteBundle(folder, "assets/a/Cat_AttrLate.prefab"));
             ModPrefabIndex.Build();
             Assert.False(ModPrefabIndex.TryGetMod("Cat_AttrLate", out _));
+            _files.Remove(siblingBundle);
+            Directory.Delete(sibling, true);
         }
 
         [Fact]

@@ -316,8 +316,15 @@ namespace OneMapToRuleThemAll.Tests
 
                 config.Save();
                 File.AppendAllText(config.ConfigFilePath, "\n[Server._Radius]\n1. CritterRadar = 111\n");
+                config.Reload();
                 migrate.Invoke(null, new object[] { config });
                 Assert.Equal(111f, ServerGlobalConfig.CreatureRadar.Value);
+
+                // The value the user sets afterwards stands at the next start.
+                ServerGlobalConfig.CreatureRadar.Value = 90f;
+                config.Reload();
+                migrate.Invoke(null, new object[] { config });
+                Assert.Equal(90f, ServerGlobalConfig.CreatureRadar.Value);
             }
             finally
             {
