@@ -26,8 +26,8 @@ namespace OneMapToRuleThemAll
         private const string RpcVersion = "OM_Version";
 
         // Tracks server-side peers we have validated against the local build,
-        // each dropped when it disconnects. Cleared on Shutdown so a stale entry never lets a previously-validated
-        // peer slide in after a server reset.
+        // each dropped when it disconnects. Cleared on Shutdown so a stale entry
+        // never lets a previously-validated peer slide in after a server reset.
         private static readonly HashSet<ZRpc> _validatedPeers = new HashSet<ZRpc>();
 
         private static bool _serverSentVersion;
