@@ -100,6 +100,8 @@ namespace OneMapToRuleThemAll
                         _pluginByLocation[path] = mod;
 
                     string? dir = NormalizePath(Path.GetDirectoryName(location));
+                    // Kept with a closing separator, so a folder prefixes only the files inside it.
+                    if (dir != null) dir = dir.TrimEnd(Path.DirectorySeparatorChar) + Path.DirectorySeparatorChar;
                     if (dir != null && !_pluginByFolder.ContainsKey(dir))
                         _pluginByFolder[dir] = mod;
                 }
@@ -366,13 +368,13 @@ namespace OneMapToRuleThemAll
 
             if (cap.FilePath != null)
             {
-                // A prefix comparison on normalized full paths, up to a separator so that a sibling
-                // folder whose name merely starts the same does not match; the deepest folder wins.
+                // A prefix comparison on normalized full paths (each folder ends in a separator, so
+                // a sibling folder whose name merely starts the same does not match); the deepest
+                // folder wins.
                 string? owner = null;
                 int ownerLength = -1;
                 foreach (KeyValuePair<string, string> kv in _pluginByFolder)
-                    if (kv.Key.Length > ownerLength && cap.FilePath.StartsWith(
-                            kv.Key.TrimEnd(Path.DirectorySeparatorChar) + Path.DirectorySeparatorChar,
+                    if (kv.Key.Length > ownerLength && cap.FilePath.StartsWith(kv.Key,
                             System.StringComparison.OrdinalIgnoreCase))
                     {
                         owner = kv.Value;
