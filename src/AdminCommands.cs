@@ -466,16 +466,16 @@ namespace OneMapToRuleThemAll
             // For the vein form, name the prefab MineRock5 serialised.
             if (go.GetComponent<MineRock5>() != null)
                 idLn += $" zdoPrefab='{PrefabIndex.PrefabNameFromZdo(go) ?? "<unresolved>"}'";
-            string r  = result.RadarKeyword;
-            bool   sr = r != null && WorldObjectConfig.RadarKeywordSet.Contains(r);
-            bool   hr = go.GetComponent<RadarPinComponent>() != null;
-            bool   ar = r != null && WorldObjectConfig.IsKeywordRadarVisible(r);
-            string radarLn = $"  radar: inRadarSet={sr} hasRadarComponent={hr} visible={ar} clientRadarActive={RadarConfig.ClientActive}";
-            string d  = result.DiscoveryKeyword;
-            bool   sd = d != null && WorldObjectConfig.DiscoveryKeywordSet.Contains(d);
-            bool   hp = go.GetComponent<ProximityWatcher>() != null;
-            bool   ad = d != null && WorldObjectConfig.IsKeywordDiscoveryVisible(d);
-            string autoLn = $"  autopin: inDiscoverySet={sd} hasProximityWatcher={hp} visible={ad} clientDiscoveryActive={AutoPinConfig.ClientActive} pickableRadius={ServerGlobalConfig.ActivePickableAutoPin} initialPinsReceived={MapStateRepository.InitialPinsReceived}";
+            string radarKeyword      = result.RadarKeyword;
+            bool   inRadarSet        = radarKeyword != null && WorldObjectConfig.RadarKeywordSet.Contains(radarKeyword);
+            bool   hasRadarComponent = go.GetComponent<RadarPinComponent>() != null;
+            bool   radarVisible      = radarKeyword != null && WorldObjectConfig.IsKeywordRadarVisible(radarKeyword);
+            string radarLn = $"  radar: inRadarSet={inRadarSet} hasRadarComponent={hasRadarComponent} visible={radarVisible} clientRadarActive={RadarConfig.ClientActive}";
+            string discoveryKeyword    = result.DiscoveryKeyword;
+            bool   inDiscoverySet      = discoveryKeyword != null && WorldObjectConfig.DiscoveryKeywordSet.Contains(discoveryKeyword);
+            bool   hasProximityWatcher = go.GetComponent<ProximityWatcher>() != null;
+            bool   discoveryVisible    = discoveryKeyword != null && WorldObjectConfig.IsKeywordDiscoveryVisible(discoveryKeyword);
+            string autoLn = $"  autopin: inDiscoverySet={inDiscoverySet} hasProximityWatcher={hasProximityWatcher} visible={discoveryVisible} clientDiscoveryActive={AutoPinConfig.ClientActive} pickableRadius={ServerGlobalConfig.ActivePickableAutoPin} initialPinsReceived={MapStateRepository.InitialPinsReceived}";
             string setsLn = $"  LocationsRadar=[{string.Join(",", WorldObjectConfig.LocationsRadar)}]";
             // A null context means the object falls past the console limit; it is still written to
             // the log below.
@@ -686,7 +686,7 @@ namespace OneMapToRuleThemAll
                             int counted = AutoPinPlacer.CountNearbyObjects(sweepCenter, keyword, cluster);
                             // A count of zero is shown as the UNKNOWN sentinel rather than as a
                             // real zero.
-                            countNow = counted == 0 ? "UNKNOWN(sentinel)" : counted.ToString();
+                            countNow = counted == AutoPinPlacer.CountUnknown ? "UNKNOWN(sentinel)" : counted.ToString();
                         }
                         string sweepLn = $"    preventionBlocked={preventionBlocked} sweepFullyLoaded={fullyLoaded} " +
                                          "countNow=" + countNow;
@@ -1066,8 +1066,8 @@ namespace OneMapToRuleThemAll
             // The bound is fixed once at entry as used.Count + 2. Suffixes 2 through Count+2 give
             // Count+1 candidates, while at most Count-1 of them can already be taken (the set also
             // holds the bare stem), so one is always free. Example: used = {Boar, Boar-2}, stem
-            // Boar gives i = 4, Boar-2 is taken and Boar-3 is returned.
-            for (int i = used.Count + 2, n = 2; n <= i; n++)
+            // Boar gives limit = 4, Boar-2 is taken and Boar-3 is returned.
+            for (int limit = used.Count + 2, n = 2; n <= limit; n++)
             {
                 string candidate = stem + "-" + n;
                 if (used.Add(candidate)) return candidate;
@@ -1376,10 +1376,10 @@ namespace OneMapToRuleThemAll
             string branch = WorldObjectIdentification.AuditBranch(go);
             // Both layers: a prefab's discovery and radar keywords can legitimately differ.
             var  idLayers = WorldObjectIdentification.IdentifyAny(go);
-            var  idResult = idLayers.DiscoveryKeyword;
+            var  discoveryResult = idLayers.DiscoveryKeyword;
             string radarResult = idLayers.RadarKeyword;
             // Discovery is preferred. Radar only decides when discovery claims nothing.
-            var  resolvedKey = idResult ?? radarResult;
+            var  resolvedKey = discoveryResult ?? radarResult;
 
             // Both creature branch names count as creature.
             bool isCreature = branch == "Creature" || branch == "Creature(Beehive)";
@@ -1449,11 +1449,11 @@ namespace OneMapToRuleThemAll
             {
                 // When this prefab's own drop icon is known, it is added to the note as a
                 // suggested replacement.
-                string _rendered = PrefabIndex.ResolveDropIcon(go);
-                string _note = string.IsNullOrEmpty(_rendered)
+                string dropIcon = PrefabIndex.ResolveDropIcon(go);
+                string note = string.IsNullOrEmpty(dropIcon)
                     ? "ICON-MISSING(catalog=" + iconId + ")"
-                    : "ICON-MISSING(catalog=" + iconId + " thisPrefabDrops=" + _rendered + ")";
-                flags.Add(_note);
+                    : "ICON-MISSING(catalog=" + iconId + " thisPrefabDrops=" + dropIcon + ")";
+                flags.Add(note);
                 iconMismatch++;
             }
 
@@ -1475,7 +1475,7 @@ namespace OneMapToRuleThemAll
                 Prefab     = name,
                 Branch     = branch,
                 Comps      = PrefabIndex.AuditComponentSummary(go),
-                Disco      = idResult ?? "-",
+                Disco      = discoveryResult ?? "-",
                 Radar      = radarResult ?? "-",
                 Domain     = domainParts.Count == 0 ? "-" : string.Join("|", domainParts),
                 Display    = LookupDisplay(entryByKey, resolvedKey),
@@ -1488,7 +1488,7 @@ namespace OneMapToRuleThemAll
 
         private struct WearNTearAuditRow
         {
-            public string Candidate;
+            public string Line;
             public bool IsCandidate;
         }
 
@@ -1573,7 +1573,7 @@ namespace OneMapToRuleThemAll
                     row = kv.Key + " | ERROR:" + ex.GetType().Name + " | " + ex.Message;
                 }
                 // Error rows keep the key and the exception, so the scan still lists every prefab.
-                rows.Add(new WearNTearAuditRow { Candidate = row, IsCandidate = isCandidate });
+                rows.Add(new WearNTearAuditRow { Line = row, IsCandidate = isCandidate });
             }
 
             var sb = new StringBuilder();
@@ -1595,10 +1595,10 @@ namespace OneMapToRuleThemAll
             sb.AppendLine($"##   NEW rows the rule would add    : {wouldAdd}");
             sb.AppendLine();
             sb.AppendLine($"## CANDIDATES ({wouldAdd})");
-            foreach (var r in rows.Where(r => r.IsCandidate)) sb.AppendLine(r.Candidate);
+            foreach (var r in rows.Where(r => r.IsCandidate)) sb.AppendLine(r.Line);
             sb.AppendLine();
             sb.AppendLine($"## ALL ROWS ({rows.Count})");
-            foreach (var r in rows) sb.AppendLine(r.Candidate);
+            foreach (var r in rows) sb.AppendLine(r.Line);
 
             string path = Path.Combine(ModSettings.ModFolder, "wnt_scan.txt");
             try
