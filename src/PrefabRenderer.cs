@@ -490,11 +490,11 @@ namespace OneMapToRuleThemAll
             // placed again after this type's dependencies, in place of this type.
             List<Type> lifted = null;
             // node.IsSubclassOf(placed) is true when node derives from the placed type.
-            var descendantIndex = result.FindIndex(node.IsSubclassOf);
-            if (descendantIndex != -1)
+            var baseIndex = result.FindIndex(node.IsSubclassOf);
+            if (baseIndex != -1)
             {
-                lifted = result.Skip(descendantIndex).ToList();
-                result.RemoveRange(descendantIndex, result.Count - descendantIndex);
+                lifted = result.Skip(baseIndex).ToList();
+                result.RemoveRange(baseIndex, result.Count - baseIndex);
             }
 
             // A type already on the current path means a cycle; DeletionOrder then discards the

@@ -291,17 +291,17 @@ public static class ResolvedIdentity
                 if (string.IsNullOrEmpty(name)) continue;
                 // Only supplement an identity the classifier did NOT reach.
                 if (_table.TryGetValue(name, out var existing) && existing.Tracked) continue;
-                string @group = CatalogGenerator.FragmentGroupId(go);
-                if (string.IsNullOrEmpty(@group)) continue;
+                string group = CatalogGenerator.FragmentGroupId(go);
+                if (string.IsNullOrEmpty(group)) continue;
                 // Require the keyword to be an ore.
-                if (!string.Equals(ObjectCatalog.TypeForKeyword(@group), "Ore",
+                if (!string.Equals(ObjectCatalog.TypeForKeyword(group), "Ore",
                         StringComparison.OrdinalIgnoreCase)) continue;
                 _table[name] = new CatalogGenerator.Classified
                 {
                     Tracked = true,
                     Type = "Ore",
-                    GroupId = @group,
-                    Display = @group,
+                    GroupId = group,
+                    Display = group,
                     Icon = "",
                 };
                 changed++;
@@ -531,10 +531,10 @@ public static class ResolvedIdentity
         }
         if (go != null)
         {
-            string viaInstance = PrefabIndex.PrefabNameFromZdo(go, out bool definite);
+            string viaInstance = PrefabIndex.PrefabNameFromZdo(go, out bool everKnowable);
             if (viaInstance == null)
             {
-                if (!definite) _rawNameGroups[rawName] = null;
+                if (!everKnowable) _rawNameGroups[rawName] = null;
                 return null;
             }
             if (!string.Equals(viaInstance, cleaned, StringComparison.OrdinalIgnoreCase))
@@ -544,7 +544,7 @@ public static class ResolvedIdentity
                 return viaClassified.GroupId;
             }
         }
-        if (!string.Equals(rawName, "___MineRock5 m_meshFilter", StringComparison.Ordinal))
+        if (!string.Equals(rawName, PrefabIndex.SharedMineRock5Name, StringComparison.Ordinal))
             _rawNameGroups[rawName] = null;
         return null;
     }

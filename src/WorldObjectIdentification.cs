@@ -191,7 +191,7 @@ namespace OneMapToRuleThemAll
         /// </summary>
         private static bool IsCacheableInstanceName(string instanceName)
         {
-            return !string.Equals(instanceName, "___MineRock5 m_meshFilter", StringComparison.Ordinal);
+            return !string.Equals(instanceName, PrefabIndex.SharedMineRock5Name, StringComparison.Ordinal);
         }
 
         /// <summary>
