@@ -1270,7 +1270,7 @@ namespace OneMapToRuleThemAll
 
             var sb = new StringBuilder();
             sb.AppendLine("# OneMapToRuleThemAll — pin identification audit");
-            sb.AppendLine($"# plugin {"2.8.3"}   prefabs={prefabs.Count}   zone-locations={locationRows}");
+            sb.AppendLine($"# plugin {Plugin.PluginVersion}   prefabs={prefabs.Count}   zone-locations={locationRows}");
             sb.AppendLine("# Identity is the EXACT prefab name resolved to a catalog group — a dictionary");
             sb.AppendLine("# lookup, no substring matching.");
             sb.AppendLine("#");
@@ -1578,7 +1578,7 @@ namespace OneMapToRuleThemAll
 
             var sb = new StringBuilder();
             sb.AppendLine("# OneMapToRuleThemAll — WearNTear classifier-gap scan");
-            sb.AppendLine($"# plugin {"2.8.3"}   rows={rows.Count}");
+            sb.AppendLine($"# plugin {Plugin.PluginVersion}   rows={rows.Count}");
             sb.AppendLine("# Every prefab carrying a WearNTear (or a Beehive component). Measurement only.");
             sb.AppendLine("#");
             sb.AppendLine("# Format: Prefab | components-of-interest | display | yield | verdict | CANDIDATE | full components");

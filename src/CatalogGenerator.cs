@@ -253,7 +253,7 @@ namespace OneMapToRuleThemAll
 
             var sb = new StringBuilder();
             sb.AppendLine("# OneMapToRuleThemAll — GENERATED catalog proposal (review only; never loaded)");
-            sb.AppendLine($"# plugin {"2.8.3"}   groups={groups.Count}   prefabs={prefabs}   zone-locations={locations}");
+            sb.AppendLine($"# plugin {Plugin.PluginVersion}   groups={groups.Count}   prefabs={prefabs}   zone-locations={locations}");
             sb.AppendLine("# Keyword = the group id the classifier gives these exact prefab names (the comment");
             sb.AppendLine("# after each row lists them). Biome comes from ZoneSystem for locations, else General.");
             sb.AppendLine("# To adopt rows, copy them into a *.catalog.txt file.");

@@ -79,7 +79,7 @@ public static class ResolvedIdentity
                     ln++; lxor ^= StringExtensionMethods.GetStableHashCode(name);
                 }
 
-            return $"2.8.3|{lang}|{n}|" +
+            return $"{Plugin.PluginVersion}|{lang}|{n}|" +
                    $"{xor}|{sum}|{ln}|{lxor}";
         }
         catch (Exception e)

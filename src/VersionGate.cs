@@ -65,7 +65,7 @@ namespace OneMapToRuleThemAll
                 if (__instance.IsServer())
                 {
                     peer.m_rpc.Register<string>(RpcVersion, OnServerReceiveClientVersion);
-                    peer.m_rpc.Invoke(RpcVersion, new object[] { "2.8.3" });
+                    peer.m_rpc.Invoke(RpcVersion, new object[] { Plugin.PluginVersion });
                 }
                 else
                 {
@@ -75,7 +75,7 @@ namespace OneMapToRuleThemAll
                     VersionMismatch = false;
                     ExpectedServerVersion = null;
                     peer.m_rpc.Register<string>(RpcVersion, OnClientReceiveServerVersion);
-                    peer.m_rpc.Invoke(RpcVersion, new object[] { "2.8.3" });
+                    peer.m_rpc.Invoke(RpcVersion, new object[] { Plugin.PluginVersion });
                 }
             }
         }
@@ -84,7 +84,7 @@ namespace OneMapToRuleThemAll
         {
             // The comparison is exact and ordinal, so "2.8.30" or "2.8.3 " counts as a mismatch. A
             // mismatched peer is never recorded and is later denied in RPC_PeerInfo.
-            if (!string.Equals(clientVersion, "2.8.3", StringComparison.Ordinal))
+            if (!string.Equals(clientVersion, Plugin.PluginVersion, StringComparison.Ordinal))
             {
                 return;
             }
@@ -99,7 +99,7 @@ namespace OneMapToRuleThemAll
             _serverSentVersion = true;
             ConnectedToVanillaServer = false;
 
-            if (!string.Equals(serverVersion, "2.8.3", StringComparison.Ordinal))
+            if (!string.Equals(serverVersion, Plugin.PluginVersion, StringComparison.Ordinal))
             {
                 VersionMismatch = true;
                 ExpectedServerVersion = serverVersion;
@@ -215,7 +215,7 @@ namespace OneMapToRuleThemAll
                         return;
                     }
 
-                    string localVersion = "2.8.3";
+                    string localVersion = Plugin.PluginVersion;
                     // A null or empty reported version falls back to generic wording.
                     string expected = string.IsNullOrEmpty(ExpectedServerVersion) ? "a different version" : ExpectedServerVersion;
                     string line1 = "One Map To Rule Them All: version mismatch.";
