@@ -164,7 +164,7 @@ namespace OneMapToRuleThemAll
             int hits = Physics.OverlapSphereNonAlloc(origin, radius, _overlapBuffer);
             _nearbyRootsBuffer.Clear();
             _hitPosBuffer.Clear();
-            float maxOwnerDist = 0f;
+            float maxOwnerDistSq = 0f;
             for (int i = 0; i < hits; i++)
             {
                 // Colliders are resolved to their root object, because the group identity and
@@ -176,22 +176,22 @@ namespace OneMapToRuleThemAll
                 if (!_nearbyRootsBuffer.Add(objRoot)) continue;
                 Vector3 pos = objRoot.transform.position;
                 _hitPosBuffer.Add(pos);
-                // Despite its name, this holds the squared XZ distance to the farthest matching
+                // This holds the squared XZ distance to the farthest matching
                 // object. For example, farthest object at 10 units gives 100.
                 float d = DistSqrXZ(pos, origin);
-                if (d > maxOwnerDist) maxOwnerDist = d;
+                if (d > maxOwnerDistSq) maxOwnerDistSq = d;
             }
-            if (_hitPosBuffer.Count == 0) return 0;
+            if (_hitPosBuffer.Count == 0) return CountUnknown;
 
             _ownerCandidates.Clear();
             if (ownerCandidates != null)
             {
                 // Any pin closer to an object than THIS pin lies within twice the farthest object
                 // distance of this pin (triangle inequality); distances here are squared, hence 4x.
-                float cut = 4f * maxOwnerDist;
+                float cut = 4f * maxOwnerDistSq;
                 foreach (SharedPin p in ownerCandidates)
                 {
-                    // With maxOwnerDist 100, cut is 400, so only pins within 20 units are kept.
+                    // With maxOwnerDistSq 100, cut is 400, so only pins within 20 units are kept.
                     // The probing pin itself passes at distance 0, which does no harm because it
                     // never sorts before itself.
                     if (DistSqrXZ(p.Pos, origin) <= cut) _ownerCandidates.Add(p);
@@ -306,7 +306,7 @@ namespace OneMapToRuleThemAll
             {
                 int count = CountNearbyObjects(neighbor.Pos, keyword, radius);
                 // 0 = no matching object was seen; never relabel a pin down to "0".
-                if (count == 0) continue;
+                if (count == CountUnknown) continue;
                 if (neighbor.Count != count) UpdateDiscoveryPin(neighbor, count, keyword);
             }
         }

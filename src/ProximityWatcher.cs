@@ -120,7 +120,7 @@ namespace OneMapToRuleThemAll
                 float sweepSpan = AutoPinConfig.ClusterRadiusFor(_keyword);
                 if (existing != null && !AutoPinPlacer.SweepFullyLoaded(sweepCenter, sweepSpan, player))
                 {
-                    count = 0; // incomplete load
+                    count = AutoPinPlacer.CountUnknown; // incomplete load
                 }
                 else
                 {
@@ -128,7 +128,7 @@ namespace OneMapToRuleThemAll
                 }
                 // A zero count leaves the cache and its timestamp unchanged, so a later visit
                 // still recounts.
-                if (count != 0) {
+                if (count != AutoPinPlacer.CountUnknown) {
                     _lastCount = count;
                     _lastCountTime = Time.time;
                     loadedCountScored = true;
@@ -139,7 +139,7 @@ namespace OneMapToRuleThemAll
             if (existing != null) {
                 // A zero count (unloaded area or empty sweep) leaves the anchor's stored count
                 // unchanged.
-                if (count != 0)
+                if (count != AutoPinPlacer.CountUnknown)
                     AutoPinPlacer.UpdateDiscoveryPin(existing, count, _keyword);
             }
             else if (!ServerGlobalConfig.ActiveAutoPinPrevention ||
