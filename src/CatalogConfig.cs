@@ -343,11 +343,11 @@ namespace OneMapToRuleThemAll
             // HashSet.Add returns false for a section that is already bound. BepInEx would
             // otherwise hand back the same entry and attach a second SettingChanged handler.
             if (!_toggleAllBound.Add(clientSection)) return; // already bound on an earlier Bind() pass
-            var attrSplit = ClientToggleAttr(clientSection);
+            var toggleAttr = ClientToggleAttr(clientSection);
 
-            var clientAutoPin = _config!.Bind(clientSection, "_ToggleAll.AutoPin", true, new ConfigDescription("Turn auto-pin on/off for every object of this type at once (client-only).", null, attrSplit));
+            var clientAutoPin = _config!.Bind(clientSection, "_ToggleAll.AutoPin", true, new ConfigDescription("Turn auto-pin on/off for every object of this type at once (client-only).", null, toggleAttr));
             clientAutoPin.SettingChanged += (_, __) => { if (!_suppressRefresh) SetSection(_sectionAutoPin, clientSection, clientAutoPin.Value, true); };
-            var clientRadar = _config.Bind(clientSection, "_ToggleAll.Radar", true, new ConfigDescription("Turn radar on/off for every object of this type at once (client-only).", null, attrSplit));
+            var clientRadar = _config.Bind(clientSection, "_ToggleAll.Radar", true, new ConfigDescription("Turn radar on/off for every object of this type at once (client-only).", null, toggleAttr));
             // Radar toggles pass false so that SetSection fires the radar refresh instead of the
             // auto-pin one.
             clientRadar.SettingChanged += (_, __) => { if (!_suppressRefresh) SetSection(_sectionRadar, clientSection, clientRadar.Value, false); };
@@ -355,11 +355,11 @@ namespace OneMapToRuleThemAll
             // Creatures never get auto-pin entries, so they get no auto-pin label options either.
             if (!string.Equals(type, "Creature", StringComparison.OrdinalIgnoreCase))
             {
-                BindHideLabel(clientSection, attrSplit, AutoPin, "Text", type, true);
-                BindHideLabel(clientSection, attrSplit, AutoPin, "Count", type, true);
+                BindHideLabel(clientSection, toggleAttr, AutoPin, "Text", type, true);
+                BindHideLabel(clientSection, toggleAttr, AutoPin, "Count", type, true);
             }
-            BindHideLabel(clientSection, attrSplit, Radar, "Text", type, false);
-            BindHideLabel(clientSection, attrSplit, Radar, "Count", type, false);
+            BindHideLabel(clientSection, toggleAttr, Radar, "Text", type, false);
+            BindHideLabel(clientSection, toggleAttr, Radar, "Count", type, false);
         }
 
         /// <summary>Binds the `_HideLabel.<Sys><Kind>` entry of a section; a change resets the affected pins.</summary>
@@ -389,12 +389,12 @@ namespace OneMapToRuleThemAll
         {
             _serverToggleType[serverSection] = type ?? "";
             if (!_serverToggleAllBound.Add(serverSection)) return;
-            var attrSplit = ServerToggleAttr(serverSection);
+            var toggleAttr = ServerToggleAttr(serverSection);
 
             // Server "All" toggle sits at the top of the section. Default true (everything allowed); an admin who unchecks it sets this entire section to false at once.
-            var serverAutoPin = _config!.Bind(serverSection, "_ToggleAll.AutoPin", true, new ConfigDescription("Server: allow/deny auto-pin for every object of this type at once.", null, attrSplit));
+            var serverAutoPin = _config!.Bind(serverSection, "_ToggleAll.AutoPin", true, new ConfigDescription("Server: allow/deny auto-pin for every object of this type at once.", null, toggleAttr));
             serverAutoPin.SettingChanged += (_, __) => { if (!_suppressRefresh) SetServerSection(_serverSectionAutoPin, serverSection, serverAutoPin.Value); };
-            var serverRadar = _config.Bind(serverSection, "_ToggleAll.Radar", true, new ConfigDescription("Server: allow/deny radar for every object of this type at once.", null, attrSplit));
+            var serverRadar = _config.Bind(serverSection, "_ToggleAll.Radar", true, new ConfigDescription("Server: allow/deny radar for every object of this type at once.", null, toggleAttr));
             serverRadar.SettingChanged += (_, __) => { if (!_suppressRefresh) SetServerSection(_serverSectionRadar, serverSection, serverRadar.Value); };
         }
 

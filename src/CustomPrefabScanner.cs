@@ -15,7 +15,7 @@ namespace OneMapToRuleThemAll
         {
             static void Postfix(ZoneSystem __instance)
             {
-                // Phase one prefabs own the GameObject name and need ZNetScene, which
+                // Prefabs own the GameObject name and need ZNetScene, which
                 // is not guaranteed to be populated even at ZoneSystem.Start.
                 try
                 {
@@ -58,7 +58,7 @@ namespace OneMapToRuleThemAll
                     {
                         // Each setting falls back to a fixed default when its config entry is null
                         // and is clamped to a range otherwise.
-                        float priSecs = ModSettings.IconPrewarmBudget != null
+                        float budgetSecs = ModSettings.IconPrewarmBudget != null
                             ? Mathf.Clamp(ModSettings.IconPrewarmBudget.Value, 0f, 5f)
                             : 3f;
                         float settleSecs = ModSettings.IconPrewarmSettleSeconds != null
@@ -70,7 +70,7 @@ namespace OneMapToRuleThemAll
                         // The deadline is half the settle window but never below 5 s. A settle of
                         // 20 s gives 10 s; settle values of 0 to 10 s all give 5 s.
                         float deadline = Mathf.Max(5f, settleSecs * 0.5f);
-                        IconRenderQueue.SchedulePrewarm(priSecs, settleSecs, prewarmAttempts, deadline);
+                        IconRenderQueue.SchedulePrewarm(budgetSecs, settleSecs, prewarmAttempts, deadline);
                     }
                     catch (Exception ex) { ModSettings.Log?.LogWarning($"[IconRenderQueue] prewarm scheduling failed: {ex.Message}"); }
                 }
@@ -402,8 +402,8 @@ namespace OneMapToRuleThemAll
             foreach (var kvp in global::BepInEx.Bootstrap.Chainloader.PluginInfos)
             {
                 string guid = kvp.Value.Metadata.GUID.ToLower();
-                string assemblyName = kvp.Value.Metadata.Name.ToLower().Replace(" ", "");
-                if (guid.Contains(token.ToLower()) || assemblyName.Contains(token.ToLower()))
+                string pluginName = kvp.Value.Metadata.Name.ToLower().Replace(" ", "");
+                if (guid.Contains(token.ToLower()) || pluginName.Contains(token.ToLower()))
                     return SanitizeName(kvp.Value.Metadata.Name);
             }
             return token;

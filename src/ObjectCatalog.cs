@@ -473,14 +473,14 @@ namespace OneMapToRuleThemAll
                 string display = f.Length >= 4 && f[3].Trim().Length > 0 ? f[3].Trim() : keyword;
                 string abbr    = f.Length >= 5 ? f[4].Trim() : "";
                 string icon    = f.Length >= 6 ? f[5].Trim() : "";
-                string member  = f.Length >= 7 ? f[6].Trim() : "";
+                string prefabs = f.Length >= 7 ? f[6].Trim() : "";
                 // Ordinal comparison, so a change in letter case alone counts as a change, and
                 // null cached fields compare as empty. Biome, Type and Keyword are not compared
                 // because they already matched as the case-insensitive key.
                 bool complete = string.Equals(display, cached.Display ?? "", StringComparison.Ordinal)
                              && string.Equals(abbr, cached.Abbr ?? "", StringComparison.Ordinal)
                              && string.Equals(icon, cached.Icon ?? "", StringComparison.Ordinal)
-                             && string.Equals(member, cached.Prefabs ?? "", StringComparison.Ordinal);
+                             && string.Equals(prefabs, cached.Prefabs ?? "", StringComparison.Ordinal);
                 if (complete) continue;
 
                 // Keep the row's leading whitespace and, before a trailing comment, its separator.
@@ -592,7 +592,7 @@ namespace OneMapToRuleThemAll
             return _vanillaKeywords.Contains(keyword);
         }
 
-        // ---------------- plan-verification instrument ----------------
+        // ---------------- verification instrument ----------------
 
         /// <summary>
         /// Diff the catalog against the hardcoded lists (debug/self-check only).
