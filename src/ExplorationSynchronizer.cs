@@ -228,7 +228,6 @@ namespace OneMapToRuleThemAll
             MapStateRepository.SetExplored(x, y);
 
             List<ZNetPeer> peers = Traverse.Create(ZNet.instance).Field("m_peers").GetValue() as List<ZNetPeer>;
-            int peersUpdated = 0;
             foreach (ZNetPeer peer in peers)
             {
                 if (peer.IsReady() && peer.m_rpc != client)
@@ -237,7 +236,6 @@ namespace OneMapToRuleThemAll
                     cellPkg.Write(x);
                     cellPkg.Write(y);
                     peer.m_rpc.Invoke("OM_ServerMapData", new object[] { cellPkg });
-                    peersUpdated++;
                 }
             }
             // The texture is only marked dirty here and applied by the next Explore(Vector3,
@@ -263,10 +261,9 @@ namespace OneMapToRuleThemAll
             data.SetPos(0);
             int chunk = data.ReadInt();
             if (chunk < 0 || chunk >= ChunkCount) return;
-            const int chunkSize = 65536;
-            int startIndex = chunk * chunkSize;
-            bool[] explored = MapStateRepository.UnpackBoolArray(data, chunkSize);
-            MapStateRepository.MergeExplorationArray(explored, startIndex, chunkSize);
+            int startIndex = chunk * ChunkSize;
+            bool[] explored = MapStateRepository.UnpackBoolArray(data, ChunkSize);
+            MapStateRepository.MergeExplorationArray(explored, startIndex, ChunkSize);
             SendChunkToClient(client, chunk + 1);
         }
 
@@ -292,20 +289,19 @@ namespace OneMapToRuleThemAll
             if (!ModSettings.ModActive) return;
             data.SetPos(0);
             int chunk = data.ReadInt();
-            const int chunkSize = 65536;
-            int startIndex = chunk * chunkSize;
-            bool[] explored = MapStateRepository.UnpackBoolArray(data, chunkSize);
+            int startIndex = chunk * ChunkSize;
+            bool[] explored = MapStateRepository.UnpackBoolArray(data, ChunkSize);
             _chunksReceived++;
 
             if (MinimapProxy.Instance == null)
             {
-                ((MonoBehaviour)ZNetProxy.ZNetInstance).StartCoroutine(PaintChunkWhenMinimapReady(rpc, chunk, startIndex, explored));
+                ZNetProxy.ZNetInstance.StartCoroutine(PaintChunkWhenMinimapReady(rpc, chunk, startIndex, explored));
                 return;
             }
 
             PaintChunk(startIndex, explored);
             MarkFogPaintedForChunk(chunk);
-            ((MonoBehaviour)ZNetProxy.ZNetInstance).StartCoroutine(SendChunkToServer(rpc, chunk));
+            ZNetProxy.ZNetInstance.StartCoroutine(SendChunkToServer(rpc, chunk));
         }
 
         /// <summary>
@@ -353,7 +349,7 @@ namespace OneMapToRuleThemAll
             yield return new WaitUntil(delegate () { return MinimapProxy.Instance != null; });
             PaintChunk(startIndex, explored);
             MarkFogPaintedForChunk(chunk);
-            yield return ((MonoBehaviour)ZNetProxy.ZNetInstance).StartCoroutine(SendChunkToServer(rpc, chunk));
+            yield return ZNetProxy.ZNetInstance.StartCoroutine(SendChunkToServer(rpc, chunk));
         }
 
         /// <summary>
@@ -671,7 +667,7 @@ namespace OneMapToRuleThemAll
                     }
                     else
                     {
-                        ((MonoBehaviour)ZNetProxy.ZNetInstance).StartCoroutine(SendChunkToServer(ZNetProxy.GetServerRPC(ZNetProxy.ZNetInstance), 0));
+                        ZNetProxy.ZNetInstance.StartCoroutine(SendChunkToServer(ZNetProxy.GetServerRPC(ZNetProxy.ZNetInstance), 0));
                     }
                 }
                 // Cleared only after the resend, so nothing above is queued as single cells.

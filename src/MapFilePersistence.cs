@@ -137,20 +137,19 @@ namespace OneMapToRuleThemAll
                 else
                 {
                     // A relative dbPath is resolved against the local save data folder.
-                    var savePath = Utils.GetSaveDataPath(FileHelpers.FileSource.Local) + dbPath;
-                    basePath = Path.ChangeExtension(savePath, null);
+                    basePath = Path.ChangeExtension(Utils.GetSaveDataPath(FileHelpers.FileSource.Local) + dbPath, null);
                 }
 
-                var savePath2 = basePath + ".one_map_to_rule_them_all.explored";
-                _savePath = savePath2;
-                ModSettings.Log?.LogInfo($"[MapFilePersistence] LoadWorld — savePath={savePath2} exists={File.Exists(savePath2)}");
+                var savePath = basePath + ".one_map_to_rule_them_all.explored";
+                _savePath = savePath;
+                ModSettings.Log?.LogInfo($"[MapFilePersistence] LoadWorld — savePath={savePath} exists={File.Exists(savePath)}");
 
                 var loaded = false;
-                if (File.Exists(savePath2))
+                if (File.Exists(savePath))
                 {
                     try
                     {
-                        SetMapData(new ZPackage(File.ReadAllBytes(savePath2)));
+                        SetMapData(new ZPackage(File.ReadAllBytes(savePath)));
                         ModSettings.Log?.LogInfo($"[MapFilePersistence] Loaded {GetPins().Count} pins from save file.");
                         var removed = RemoveDuplicateDiscoveryPins();
                         if (removed > 0)
@@ -178,7 +177,7 @@ namespace OneMapToRuleThemAll
                     {
                         SetMapData(migratedZp);
                         // Written at once, so the next load finds this file and skips migration.
-                        File.WriteAllBytes(savePath2, GetMapData().GetArray());
+                        File.WriteAllBytes(savePath, GetMapData().GetArray());
                     }
                     else
                     {

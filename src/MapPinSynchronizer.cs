@@ -474,7 +474,7 @@ namespace OneMapToRuleThemAll
             SharedPin pin = MapStateRepository.UnpackPin(data);
 
             // Remove from client cache
-            MapStateRepository.ClientPins.RemoveAll(ClientPin => MapStateRepository.ArePinsEqual(ClientPin, pin));
+            MapStateRepository.ClientPins.RemoveAll(clientPin => MapStateRepository.ArePinsEqual(clientPin, pin));
             RebuildIconLookup();
 
             // Remove from client minimap

@@ -176,14 +176,12 @@ namespace OneMapToRuleThemAll
 
         private static bool IsKeywordDiscoveryTracked(string keyword)
         {
-            var set = WorldObjectConfig.DiscoveryKeywordSet;
-            return set.Contains(keyword);
+            return WorldObjectConfig.DiscoveryKeywordSet.Contains(keyword);
         }
 
         private static bool IsKeywordRadarTracked(string keyword)
         {
-            var set = WorldObjectConfig.RadarKeywordSet;
-            return set.Contains(keyword);
+            return WorldObjectConfig.RadarKeywordSet.Contains(keyword);
         }
 
         /// <summary>
